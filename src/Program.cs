@@ -5,9 +5,10 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Extensions.Hosting;
 using System.Text.RegularExpressions;
+using System.Text.Json;
+using Vallaza.Agent.Service.Infrastructure;
 
 
 namespace Vallaza.Agent.Service;
@@ -163,89 +164,6 @@ public sealed class ProgressEstimator
     }
 }
 
-public static class Tray
-{
-    private static readonly object _lock = new();
-    private static NotifyIcon? _icon;
-    private static bool _inited;
-
-    public static void InitOnce()
-    {
-        if (_inited) return;
-        lock (_lock)
-        {
-            // This second check inside the lock means concurrent callers create only one icon.
-            if (_inited) return;
-
-            string icoPath = Path.Combine(AppContext.BaseDirectory, "Vallaza.ico");
-            _icon = new NotifyIcon
-            {
-                Icon = File.Exists(icoPath) ? new Icon(icoPath) : SystemIcons.Application,
-                Text = $"Vallaza Agent (PID {Environment.ProcessId})",
-                Visible = true,
-                ContextMenuStrip = BuildMenu(),
-            };
-
-            // 앱 종료 시 트레이 정리
-            Application.ApplicationExit += (_, __) => Dispose();
-
-            _inited = true;
-        }
-    }
-
-    /// <summary>콘솔에서 보이도록 강제로 표시 (셸 재시작 대비 토글)</summary>
-    public static void ReShow()
-    {
-        lock (_lock)
-        {
-            if (_icon is null) return;
-            // Toggling visibility re-registers the icon, which brings it back after the shell
-            // restarts.
-            _icon.Visible = false;
-            _icon.Visible = true;
-        }
-    }
-
-    public static void Dispose()
-    {
-        lock (_lock)
-        {
-            if (_icon is not null)
-            {
-                _icon.Visible = false;
-                _icon.Dispose();
-                _icon = null;
-            }
-            // Cleared so a later InitOnce can create a new icon.
-            _inited = false;
-        }
-    }
-
-    private static ContextMenuStrip BuildMenu()
-    {
-        var menu = new ContextMenuStrip();
-
-        menu.Items.Add("대시보드 열기", null, (_, __) =>
-        {
-            // UseShellExecute is needed for a URL to open in the default browser, and .NET
-            // defaults it to false.
-            Process.Start(new ProcessStartInfo
-            {
-                FileName = "http://localhost:8765",
-                UseShellExecute = true
-            });
-        });
-
-        menu.Items.Add("종료", null, (_, __) =>
-        {
-            // Raises ApplicationExit, which runs Dispose and removes the icon.
-            Application.Exit();
-        });
-
-        return menu;
-    }
-}
-
 public sealed class CpuSampler : IHostedService, IDisposable
 {
     private readonly PerformanceCounter _cpu;
@@ -306,4 +224,63 @@ public sealed class CpuSampler : IHostedService, IDisposable
         _timer?.Dispose();
         _cpu?.Dispose();
     }
+}
+
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        if (OperatingSystem.IsWindows() && !ServiceGuard.IsServiceContext())
+            ServiceGuard.RelaunchSelfAsAdminIfNeeded(ref args);
+
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Host.UseWindowsService(o => o.ServiceName = "Vallaza.Agent.Service");
+        if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://localhost:8765");
+
+        builder.Services.AddAgentCore();
+        builder.Services.AddSingleton<CommandBus>();
+        builder.Services.AddSingleton<PowerShellRunner>();
+        builder.Services.AddSingleton<CpuSampler>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<CpuSampler>());
+        builder.Services.AddHostedService<Worker>();
+
+        var app = builder.Build();
+        app.UseDefaultFiles();
+        app.UseStaticFiles();
+
+        app.MapGet("/ping", () => "pong");
+        app.MapGet("/status", (CpuSampler cpu) => Results.Json(new { status = "ok", cpu = cpu.CurrentPercent }));
+        app.MapGet("/commands", (CommandRegistry registry) => registry.Names
+            .Select(n => registry.TryGet(n, out var c) ? new { name = c.Name, args = c.AllowedArgs } : null));
+
+        app.MapPost("/run", (RunRequest req, CommandRegistry registry, CommandRunner runner) =>
+        {
+            var args = req.Args ?? new Dictionary<string, string>();
+            if (!LegacyArgSanitizer.TrySanitize(req.Cmd ?? "", args, out var error))
+                return Results.Json(new { error }, statusCode: 400);
+            if (!registry.TryGet(req.Cmd!, out var cmd))
+                return Results.Json(new { error = $"알 수 없는 명령: {req.Cmd}" }, statusCode: 404);
+            if (!cmd.SanitizeArgs(args, out error))
+                return Results.Json(new { error }, statusCode: 400);
+            return Results.Json(new { runId = runner.Start(cmd, args) });
+        });
+
+        app.MapGet("/stream/{runId}", async (string runId, HttpContext ctx, CommandBus bus) =>
+        {
+            if (!bus.TryGetStream(runId, out _)) { ctx.Response.StatusCode = 404; return; }
+            await Sse.Comment(ctx.Response, "run " + runId, ctx.RequestAborted);
+            await foreach (var msg in bus.Subscribe(runId).WithCancellation(ctx.RequestAborted))
+                await Sse.Send(ctx.Response, JsonSerializer.Deserialize<JsonElement>(msg), ctx.RequestAborted);
+        });
+
+        app.MapPost("/shutdown", (HttpContext ctx, IHostApplicationLifetime lifetime) =>
+        {
+            ctx.Response.OnCompleted(() => { lifetime.StopApplication(); return Task.CompletedTask; });
+            return Results.Ok();
+        });
+
+        app.Run();
+    }
+
+    public sealed record RunRequest(string? Cmd, Dictionary<string, string>? Args);
 }

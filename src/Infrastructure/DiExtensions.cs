@@ -15,7 +15,27 @@ public static class DiExtensions
         services.AddSingleton<HardwareReader>(); 
 
         // 명령 핸들러 등록
+        services.AddSingleton<ICommand, AppUninstallCommand>();
+        services.AddSingleton<ICommand, CleanupComponentsCommand>();
+        services.AddSingleton<ICommand, CleanupDeliveryCommand>();
+        services.AddSingleton<ICommand, CleanupTempCommand>();
+        services.AddSingleton<ICommand, CleanupWindowsOldCommand>();
+        services.AddSingleton<ICommand, CleanupWuCacheCommand>();
+        services.AddSingleton<ICommand, DiscordReinstallCommand>();
         services.AddSingleton<ICommand, DiskCheckCommand>();
+        services.AddSingleton<ICommand, DriverScanCommand>();
+        services.AddSingleton<ICommand, MzkDownloadCommand>();
+        services.AddSingleton<ICommand, SecurityAllowCommand>();
+        services.AddSingleton<ICommand, SecurityBlockCommand>();
+        services.AddSingleton<ICommand, SmbFixCommand>();
+        services.AddSingleton<ICommand, StorageOptimizeCommand>();
+        services.AddSingleton<ICommand, StorageTrimAllCommand>();
+        services.AddSingleton<ICommand, StoreCacheResetCommand>();
+        services.AddSingleton<ICommand, SysinfoReportCommand>();
+        services.AddSingleton<ICommand, Win11HideMoreOptionsCommand>();
+        services.AddSingleton<ICommand, Win11ShowMoreOptionsCommand>();
+        services.AddSingleton<ICommand, WinRepairBasicCommand>();
+        services.AddSingleton<ICommand, WuResetCommand>();
 
         // 레지스트리도 DI로 제공(Commands 묶음)
         services.AddSingleton<CommandRegistry>();
