@@ -24,7 +24,7 @@ public static class Tray
             _icon = new NotifyIcon
             {
                 Icon = File.Exists(icoPath) ? new Icon(icoPath) : SystemIcons.Application,
-                Text = $"Vallaza Agent (PID {Environment.ProcessId})",
+                Text = $"Vallaza Agent (PID {Process.GetCurrentProcess().Id})",
                 Visible = true,
                 ContextMenuStrip = BuildMenu(),
             };
