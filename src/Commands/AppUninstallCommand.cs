@@ -95,8 +95,8 @@ namespace Vallaza.Agent.Service.Commands
             // same display name collapse to one. A Win32 uninstall prefers QuietUninstallString.
             // MSI commands become /x {GUID} /qn /norestart. An exe path gets /S unless a silent
             // switch is already there. The result is the exit code, 0 when no command exists, or
-            // -1 when launch fails. Folder deletion is limited to paths that begin with Program
-            // Files, Program Files (x86) or ProgramData.
+            // -1 when launch fails. Folder deletion is limited to folders below Program Files,
+            // Program Files (x86) or ProgramData, never those folders themselves.
             sb.AppendLine(@"
 function _IsAdmin() {
   try { return ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole] 'Administrator') }
@@ -253,7 +253,8 @@ function Is-SafePath([string]$p) {
     [Environment]::GetFolderPath('CommonApplicationData')
   ) | Where-Object { $_ }
   foreach ($b in $okBases) {
-    if ($p.StartsWith($b, [StringComparison]::OrdinalIgnoreCase)) { return $true }
+    $b = $b.TrimEnd('\', '/') + [IO.Path]::DirectorySeparatorChar
+    if ($p.StartsWith($b, [StringComparison]::OrdinalIgnoreCase) -and $p.Length -gt $b.Length) { return $true }
   }
   return $false
 }
@@ -283,7 +284,7 @@ function Invoke-Uninstall($app) {
   }
   elseif ($cmdLine -match '^\s*""?([A-Za-z]:\\[^""]+\.exe)') {
     $exe  = $Matches[1]
-    $rest = $cmdLine.Substring($exe.Length).Trim()
+    $rest = $cmdLine.Substring($Matches[0].Length).TrimStart('""').Trim()
     if ($rest -notmatch '/S|/silent|/qn|/quiet|/verysilent') { $rest = $rest + ' /S' }
     $cmd = $exe; $arg = $rest
   } else {
@@ -341,11 +342,11 @@ function IsMatchAny($obj, $pattern) {
   $p = _NormName $pattern
   if ($p.IndexOf('*') -lt 0) { $p = ""*$p*"" }
   $cands = @(
-    _NormName $obj.Name,
-    _NormName $obj.PackageFullName,
-    _NormName $obj.PackageFamilyName,
-    _NormName $obj.PublisherDisplayName,
-    _NormName $obj.Publisher
+    (_NormName $obj.Name),
+    (_NormName $obj.PackageFullName),
+    (_NormName $obj.PackageFamilyName),
+    (_NormName $obj.PublisherDisplayName),
+    (_NormName $obj.Publisher)
   ) | Where-Object { $_ }
   foreach ($c in $cands) {
     if ($c -like $p) { return $true }
@@ -385,10 +386,10 @@ if ($matched.Count -eq 0) { Write-Output ""__ERR:NO_MATCH""; exit 2 }
             sb.AppendLine(@"
 foreach ($a in $matched) {
   if ($a.Kind -eq 'Appx') {
-    [void](Invoke-AppxUninstall $a ([bool]$doForce))
+    Invoke-AppxUninstall $a ([bool]$doForce) | Where-Object { $_ -isnot [int] }
   } else {
     Write-Output ""__APPLY uninstall `""$($a.Name)`"""" 
-    $rc = Invoke-Uninstall $a
+    Invoke-Uninstall $a | ForEach-Object { if ($_ -is [int]) { $rc = $_ } else { $_ } }
     if ($rc -eq 0) { Write-Output ""[OK] 제거 시도 완료: $($a.Name)"" }
     else { Write-Output ""__WARN: 종료코드 $rc : $($a.Name)"" }
   }

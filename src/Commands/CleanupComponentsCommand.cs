@@ -109,19 +109,17 @@ function Invoke-CmdLogged([string]$title, [string]$cmdLine, [string]$logPath, [s
     $script:lastEc = $null
     $script:lastEchoed = $null   # 표준출력/에러 중복 라인 억제
 
-    $outHandler = [System.Diagnostics.DataReceivedEventHandler]{{
-        param($s, $e)
-        if ([string]::IsNullOrEmpty($e.Data)) {{ return }}
-        $line = $e.Data
+    $outHandler = {{
+        param($line)
+        if ([string]::IsNullOrEmpty($line)) {{ return }}
         if ($line -ne $script:lastEchoed) {{ Write-Output $line; $script:lastEchoed = $line }}
         try {{ $logWriter.WriteLine($line) }} catch {{}}
         if ($line -match '^__EC:(-?\d+)$') {{ $script:lastEc = [int]$Matches[1] }}
     }}
 
-    $errHandler = [System.Diagnostics.DataReceivedEventHandler]{{
-        param($s, $e)
-        if ([string]::IsNullOrEmpty($e.Data)) {{ return }}
-        $line = $e.Data
+    $errHandler = {{
+        param($line)
+        if ([string]::IsNullOrEmpty($line)) {{ return }}
         if ($line -ne $script:lastEchoed) {{ Write-Output ('[ERR] ' + $line); $script:lastEchoed = $line }}
         try {{
             $logWriter.WriteLine('===== STDERR =====')
@@ -131,11 +129,10 @@ function Invoke-CmdLogged([string]$title, [string]$cmdLine, [string]$logPath, [s
 
     try {{
         [void]$p.Start()
-        $p.add_OutputDataReceived($outHandler)
-        $p.add_ErrorDataReceived($errHandler)
-        $p.BeginOutputReadLine()
-        $p.BeginErrorReadLine()
+        $errText = $p.StandardError.ReadToEndAsync()
+        while ($null -ne ($line = $p.StandardOutput.ReadLine())) {{ & $outHandler $line }}
         $p.WaitForExit()
+        $errText.Result -split ""`r?`n"" | ForEach-Object {{ & $errHandler $_ }}
 
         $ec = if ($script:lastEc -ne $null) {{ $script:lastEc }} else {{ $p.ExitCode }}
         Write-Output (""[{{0}}] {{1}} ⇒ ExitCode={{2}} | Log={{3}}"" -f (Get-Date -Format 'HH:mm:ss'), $title, $ec, $logPath)
@@ -148,8 +145,6 @@ function Invoke-CmdLogged([string]$title, [string]$cmdLine, [string]$logPath, [s
         return -1
     }}
     finally {{
-        try {{ $p.CancelOutputRead() }} catch {{}}
-        try {{ $p.CancelErrorRead() }} catch {{}}
         try {{ $logWriter.Flush(); $logWriter.Dispose() }} catch {{}}
         _Phase(""END_"" + $title)
     }}
@@ -166,7 +161,7 @@ $log = Join-Path $base 'dism_startcomponentcleanup.log'
 $cmd = ""dism {opts}""
 $hint = '컴포넌트 정리 실행 중... (진행률은 상단 바로만 반영됩니다)'
 
-$ec = Invoke-CmdLogged -title '컴포넌트 정리 (DISM StartComponentCleanup)' -cmdLine $cmd -logPath $log -hint $hint
+Invoke-CmdLogged -title '컴포넌트 정리 (DISM StartComponentCleanup)' -cmdLine $cmd -logPath $log -hint $hint | ForEach-Object {{ if ($_ -is [int]) {{ $ec = $_ }} else {{ $_ }} }}
 
 # 요약
 _Phase('SUMMARY')

@@ -26,7 +26,7 @@ public sealed class CleanupWindowsOldCommand : ICommand
         // Ownership is taken first so the grant on the next line also applies to folders whose
         // ACLs leave out Administrators; /d y answers takeown's prompts unattended.
         sb.AppendLine("  takeown /f \"$dir\" /r /d y | Out-Host");
-        sb.AppendLine("  icacls \"$dir\" /grant *S-1-5-32-544:(OI)(CI)F /t /q | Out-Host  # Administrators");
+        sb.AppendLine("  icacls \"$dir\" /grant '*S-1-5-32-544:(OI)(CI)F' /t /q | Out-Host  # Administrators");
         // Errors are silenced so leftover locked files do not abort the script under Stop.
         sb.AppendLine("  Remove-Item -LiteralPath $dir -Recurse -Force -ErrorAction SilentlyContinue");
         sb.AppendLine("} else { Write-Output \"Windows.old 없음\" }");

@@ -248,7 +248,7 @@ try {{
 
 {PHASE("설치파일 다운로드")}
 $urls = {urlArray}
-$ok = Try-Download -Urls $urls -Dest $SetupPath -Retries {retries} -DelayMs {retryDelay} -MinBytes {minSize}
+Try-Download -Urls $urls -Dest $SetupPath -Retries {retries} -DelayMs {retryDelay} -MinBytes {minSize} | ForEach-Object {{ if ($_ -is [bool]) {{ $ok = $_ }} else {{ $_ }} }}
 if (-not $ok) {{
   LogErr '다운로드 실패: 설치파일을 구할 수 없습니다.'
 }} else {{

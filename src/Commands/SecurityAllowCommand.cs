@@ -212,7 +212,7 @@ function Get-VendorRootsAggressive([string]$exe) {
 
   function Get-ServiceExeByVendorTokens([string[]]$tokens) {
     $exes = New-Object System.Collections.Generic.HashSet[string] ([StringComparer]::OrdinalIgnoreCase)
-    Get-WmiObject Win32_Service -ErrorAction SilentlyContinue | ForEach-Object {
+    Get-CimInstance Win32_Service -ErrorAction SilentlyContinue | ForEach-Object {
       $p = $_.PathName
       if (-not $p) { return }
       $p = ($p -replace '^""?([^""]+\.exe)""?.*$', '$1')
@@ -297,7 +297,7 @@ foreach ($raw in $normInputs) {
   $p = Normalize-Path $raw
   if (-not $p) { continue }
   if ($p -match '\.txt$' -and (Test-Path $p -PathType Leaf)) {
-    $seeds.AddRange( (Read-ListFromTxt $p | ForEach-Object { Normalize-Path $_ }) )
+    $seeds.AddRange( [string[]]@(Read-ListFromTxt $p | ForEach-Object { Normalize-Path $_ }) )
   } else {
     $seeds.Add($p)
   }

@@ -152,12 +152,12 @@ function Invoke-CmdLogged([string]$title, [string]$cmdLine, [string]$logPath) {{
         $ec = 0
         if ($stdOut -match ""__EC:(-?\d+)"") {{ $ec = [int]$Matches[1] }} else {{ $ec = $p.ExitCode }}
 
-        Write-Output (""[{0}] {1} ⇒ ExitCode={2} | Log={3}"" -f (Get-Date -Format 'HH:mm:ss'), $title, $ec, $logPath)
+        Write-Output (""[{{0}}] {{1}} ⇒ ExitCode={{2}} | Log={{3}}"" -f (Get-Date -Format 'HH:mm:ss'), $title, $ec, $logPath)
         Write-Output ""__EC:$ec""
         return $ec
     }}
     catch {{
-        Write-Warning (""{0} 실행 중 예외: {1}"" -f $title, $_.Exception.Message)
+        Write-Warning (""{{0}} 실행 중 예외: {{1}}"" -f $title, $_.Exception.Message)
         Write-Output ""__EC:-1""
         return -1
     }}
@@ -186,21 +186,21 @@ $Summary = @()
 # 1) SFC
 _Phase('SFC')
 $sfcLog = Join-Path $base 'sfc_scannow.log'
-$sfcEc  = Invoke-CmdLogged -title 'SFC /SCANNOW' -cmdLine 'sfc /scannow' -logPath $sfcLog
-$Summary += ('SFC: ExitCode={0} Log={1}' -f $sfcEc, $sfcLog)
+Invoke-CmdLogged -title 'SFC /SCANNOW' -cmdLine 'sfc /scannow' -logPath $sfcLog | ForEach-Object {{ if ($_ -is [int]) {{ $sfcEc = $_ }} else {{ $_ }} }}
+$Summary += ('SFC: ExitCode={{0}} Log={{1}}' -f $sfcEc, $sfcLog)
 
 # 2) DISM(/ScanHealth) → /RestoreHealth
 if ('{scanhealth}'.ToLower() -eq 'true') {{
     _Phase('DISM_SCANHEALTH')
     $dismScanLog = Join-Path $base 'dism_scanhealth.log'
-    $scanEc = Invoke-CmdLogged -title 'DISM /ScanHealth' -cmdLine 'dism /online /cleanup-image /scanhealth' -logPath $dismScanLog
-    $Summary += ('DISM ScanHealth: ExitCode={0} Log={1}' -f $scanEc, $dismScanLog)
+    Invoke-CmdLogged -title 'DISM /ScanHealth' -cmdLine 'dism /online /cleanup-image /scanhealth' -logPath $dismScanLog | ForEach-Object {{ if ($_ -is [int]) {{ $scanEc = $_ }} else {{ $_ }} }}
+    $Summary += ('DISM ScanHealth: ExitCode={{0}} Log={{1}}' -f $scanEc, $dismScanLog)
 }}
 
 _Phase('DISM_RESTOREHEALTH')
 $dismRestoreLog = Join-Path $base 'dism_restorehealth.log'
-$restoreEc = Invoke-CmdLogged -title 'DISM /RestoreHealth' -cmdLine 'dism /online /cleanup-image /restorehealth' -logPath $dismRestoreLog
-$Summary += ('DISM RestoreHealth: ExitCode={0} Log={1}' -f $restoreEc, $dismRestoreLog)
+Invoke-CmdLogged -title 'DISM /RestoreHealth' -cmdLine 'dism /online /cleanup-image /restorehealth' -logPath $dismRestoreLog | ForEach-Object {{ if ($_ -is [int]) {{ $restoreEc = $_ }} else {{ $_ }} }}
+$Summary += ('DISM RestoreHealth: ExitCode={{0}} Log={{1}}' -f $restoreEc, $dismRestoreLog)
 
 # 3) (옵션) Windows Update 리셋
 $WU_Do = '{wu_reset}'.ToLower() -eq 'true'
@@ -244,7 +244,7 @@ Write-Output ('=== Logs saved under: ' + $base)
 
 # 5) 종료 코드(대표값): SFC/DISM 중 가장 마지막 EC를 참고
 $finalEc = if ($restoreEc -ne $null) {{ [int]$restoreEc }} elseif ($sfcEc -ne $null) {{ [int]$sfcEc }} else {{ 0 }}
-Write-Output ('__EC:{0}' -f $finalEc)
+Write-Output ('__EC:{{0}}' -f $finalEc)
 ";
             return script;
         }

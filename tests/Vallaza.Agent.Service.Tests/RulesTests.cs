@@ -18,6 +18,18 @@ public static class Runs
         return events;
     }
 
+    /// <summary>Runs a script of the test's own (a command's fragment, with stand-ins) through CommandRunner.</summary>
+    public static Task<List<JsonElement>> OfScript(string script, Dictionary<string, string>? args = null)
+        => Of(new ScriptCommand(script), args);
+
+    private sealed class ScriptCommand(string script) : ICommand
+    {
+        public string Name => "win_repair_basic";
+        public IReadOnlyDictionary<string, string> AllowedArgs => new Dictionary<string, string>();
+        public bool SanitizeArgs(Dictionary<string, string> args, out string error) { error = ""; return true; }
+        public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers) => script;
+    }
+
     public static IEnumerable<string> Texts(this List<JsonElement> events, string type)
         => events.Where(e => e.GetProperty("type").GetString() == type).Select(e => e.GetProperty("text").GetString()!);
 
@@ -74,18 +86,10 @@ public class RulesTests
         Assert.Throws<ArgumentException>(() => new CommandRegistry(new ICommand[] { new DiskCheckCommand(), new DiskCheckCommand() }));
     }
 
-    private sealed class ScriptCommand(string script) : ICommand
-    {
-        public string Name => "win_repair_basic";
-        public IReadOnlyDictionary<string, string> AllowedArgs => new Dictionary<string, string>();
-        public bool SanitizeArgs(Dictionary<string, string> args, out string error) { error = ""; return true; }
-        public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers) => script;
-    }
-
     [Fact]
     public async Task Runner_reads_each_marker()
     {
-        var events = await Runs.Of(new ScriptCommand("""
+        var events = await Runs.OfScript("""
             Write-Output '__PHASE: DISM RestoreHealth'
             Write-Output "__PROG:40:반쯤`n__JSON:{""freed"":3}"
             Write-Host ('__WARN:SKIP ' + $ArgsDict['path'])
@@ -94,7 +98,7 @@ public class RulesTests
             Write-Warning 'careful'
             Write-Progress -Activity 'copy' -Status 'a.txt' -PercentComplete 20
             Write-Output 'plain'
-            """), new() { ["path"] = "C:\\x" });
+            """, new() { ["path"] = "C:\\x" });
 
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "phase"
             && e.GetProperty("name").GetString() == "DISM RestoreHealth" && e.GetProperty("progress").GetInt32() == 65);
@@ -112,12 +116,12 @@ public class RulesTests
     [Fact]
     public async Task Runner_ok_needs_exit_zero_and_no_err_line()
     {
-        Assert.True((await Runs.Of(new ScriptCommand("Write-Output 'x'"))).Done().GetProperty("ok").GetBoolean());
-        var errLine = await Runs.Of(new ScriptCommand("Write-Output '__ERR: 실패'"));
+        Assert.True((await Runs.OfScript("Write-Output 'x'")).Done().GetProperty("ok").GetBoolean());
+        var errLine = await Runs.OfScript("Write-Output '__ERR: 실패'");
         Assert.Equal(new[] { "실패" }, errLine.Texts("error"));
         Assert.Equal(0, errLine.Done().GetProperty("exitCode").GetInt32());
         Assert.False(errLine.Done().GetProperty("ok").GetBoolean());
-        var thrown = await Runs.Of(new ScriptCommand("throw 'boom'"));
+        var thrown = await Runs.OfScript("throw 'boom'");
         Assert.Equal(1, thrown.Done().GetProperty("exitCode").GetInt32());
     }
 }
