@@ -119,11 +119,11 @@ public sealed class ProgressEstimator
         }),
         // 단일단계(작업 완료 시 100%)
         "driver_scan" => new(new (string,double)[] { ("장치 스캔", 1.0) }),
-        "storage_optimize" => new(new (string,double)[] { ("ReTrim/조각 모음", 1.0) }),
+        "storage_optimize" => new(new (string,double)[] { ("최적화", 1.0) }),
         "sysinfo_report" => new(new (string,double)[] { ("시스템 정보 수집", 1.0) }),
         "reg_tweak_fastmenu" => new(new (string,double)[] { ("MenuShowDelay=0", 1.0) }),
         "cleanup_wu_cache" => new(new (string,double)[] { ("서비스 중지(WU/BITS/CRYPT)", 0.30), ("캐시 삭제", 0.40), ("서비스 시작", 0.30) }),
-        "cleanup_components" => new(new (string,double)[] { ("컴포넌트 정리 (StartComponentCleanup)", 1.0) }),
+        "cleanup_components" => new(new (string,double)[] { ("DISM_STARTCOMPONENTCLEANUP", 1.0) }),
         "cleanup_delivery" => new(new (string,double)[] { ("Delivery Optimization 중지", 0.20), ("캐시 삭제", 0.60), ("서비스 시작", 0.20) }),
         "cleanup_windowsold" => new(new (string,double)[] { ("권한 획득/삭제", 1.0) }),
         "cleanup_recyclebin" => new(new (string,double)[] { ("휴지통 비우기(모든 드라이브)", 1.0) }),
@@ -132,7 +132,7 @@ public sealed class ProgressEstimator
         "driver_store_report" => new(new (string,double)[] { ("드라이버 스토어 인벤토리", 1.0) }),
         "driver_store_prune" => new(new (string,double)[] { ("드라이버 스토어 정리(보수적)", 1.0) }),
         "storage_trim_all" => new(new (string,double)[] { ("고정 드라이브 ReTrim", 1.0) }),
-        "store_cache_reset" => new(new (string,double)[] { ("Microsoft Store 캐시 초기화", 1.0) }),
+        "store_cache_reset" => new(new (string,double)[] { ("실행", 1.0) }),
         "disk_check" => new(new (string,double)[] { ("CHKDSK /scan", 1.0) }),
         "driver_fix" => new(new (string,double)[] {
             ("권한/네트워크/도구 점검", 0.05), ("복구 지점 생성", 0.05), ("문제 장치 스캔", 0.15),
@@ -255,7 +255,7 @@ public class Program
 
         app.MapPost("/run", (RunRequest req, CommandRegistry registry, CommandRunner runner) =>
         {
-            var args = req.Args ?? new Dictionary<string, string>();
+            var args = new Dictionary<string, string>(req.Args ?? new(), StringComparer.OrdinalIgnoreCase);
             if (!LegacyArgSanitizer.TrySanitize(req.Cmd ?? "", args, out var error))
                 return Results.Json(new { error }, statusCode: 400);
             if (!registry.TryGet(req.Cmd!, out var cmd))

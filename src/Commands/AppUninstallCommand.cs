@@ -121,14 +121,14 @@ function Get-InstalledApps() {
     'HKCU:\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall'
   )
   try {
-    $userSids = Get-ChildItem HKU:\ | Where-Object {
+    $userSids = Get-ChildItem Registry::HKEY_USERS | Where-Object {
       $_.Name -match 'S-\d-\d+-(\d+-){1,}\d+$' -and
       $_.Name -notmatch 'S-1-5-18|S-1-5-19|S-1-5-20'
-    } | Select-Object -ExpandProperty Name
+    } | Select-Object -ExpandProperty PSChildName
     foreach ($sid in $userSids) {
       $roots += @(
-        ""HKU:\$sid\Software\Microsoft\Windows\CurrentVersion\Uninstall"",
-        ""HKU:\$sid\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall""
+        ""Registry::HKEY_USERS\$sid\Software\Microsoft\Windows\CurrentVersion\Uninstall"",
+        ""Registry::HKEY_USERS\$sid\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall""
       )
     }
   } catch {}
@@ -311,7 +311,7 @@ function Invoke-AppxUninstall($pkg, [bool]$provisionedAlso) {
   $name = $pkg.Name
   $pf   = $pkg.PackageFullName
   try {
-    $t = Get-AppxPackage -AllUsers -Package $pf -ErrorAction SilentlyContinue
+    $t = Get-AppxPackage -AllUsers -ErrorAction SilentlyContinue | Where-Object { $_.PackageFullName -eq $pf }
     if ($t) {
       Write-Output ""__APPLY appx `""$name`""""
       $t | Remove-AppxPackage -AllUsers -ErrorAction Stop
@@ -415,13 +415,13 @@ if ($doVendor) {
       }
     }
     try {
-      $k = ($a.PSPath -replace 'Microsoft\.PowerShell\.Core\\Registry::','')
+      $k = $a.PSPath
       if ($k) { Remove-Item -LiteralPath $k -Recurse -Force -ErrorAction SilentlyContinue }
     } catch {}
     if ($doForce -and $a.Publisher) {
       foreach ($base in @('HKLM:\SOFTWARE','HKCU:\SOFTWARE')) {
         try {
-          Get-ChildItem -Path $base -Directory -ErrorAction SilentlyContinue |
+          Get-ChildItem -Path $base -ErrorAction SilentlyContinue |
             Where-Object { $_.Name -like ""*$($a.Publisher)*"" } |
             ForEach-Object {
               Write-Output ""__CLEAN reg $($_.PSPath)""

@@ -96,7 +96,7 @@ if (Test-Path $LockFile) {
 }
 try { Set-Content -LiteralPath $LockFile -Value $SessionId -Force -Encoding ASCII } catch {}
 Register-EngineEvent PowerShell.Exiting -Action {
-  try { if (Test-Path $using:LockFile) { Remove-Item -LiteralPath $using:LockFile -Force -ErrorAction SilentlyContinue } } catch {}
+  try { if (Test-Path $LockFile) { Remove-Item -LiteralPath $LockFile -Force -ErrorAction SilentlyContinue } } catch {}
 } | Out-Null
 ");
         // These functions are shared by both modes. Schedule-Reboot-Cleanup tries four routes in a
@@ -239,7 +239,8 @@ del ""%~f0"" /f /q
             // keeps the 999999 default age and is removed. Removals use -ErrorAction Stop because
             // the global SilentlyContinue would otherwise keep failures out of the catch. Failures
             // are sorted by message text, English or Korean, into locked, access, long path or
-            // unknown. Progress is rounded per child: child 3 of 8 gives __PROG:38. The free-space
+            // unknown. Progress is rounded per child: child 3 of 8 gives __PROG:38. Reaching the
+            // time or size limit ends the sweep and is not counted as a failure. The free-space
             // delta is measured on the drive that holds TEMP.
             sb.AppendLine(@"
 function Get-FreeSpaceMB([string]$root){
@@ -301,9 +302,10 @@ function Remove-OldChildren([string]$path){
       } catch {}
 
       Remove-Item -LiteralPath $c.FullName -Recurse -Force -ErrorAction Stop
-      $DeletedBytes += [int64]$before
-      $TouchedItems++
+      $global:DeletedBytes += [int64]$before
+      $global:TouchedItems++
     } catch {
+      if ($_.Exception.Message -match '제한 도달') { Log('※ ' + $_.Exception.Message); break }
       $msg=$_.Exception.Message
       if ($msg -match 'being used|사용 중|in use|locked'){ $failReasons['Locked']++ }
       elseif ($msg -match 'denied|권한'){ $failReasons['Access']++ }
@@ -325,7 +327,6 @@ function Remove-OldChildren([string]$path){
   if (($failReasons['Locked']+$failReasons['Access']+$failReasons['LongPath']+$failReasons['Unknown']) -gt 0){
     Log( ('  ? 실패 사유 집계: locked={0}, access={1}, longpath={2}, unknown={3}' -f $failReasons['Locked'],$failReasons['Access'],$failReasons['LongPath'],$failReasons['Unknown']) )
   }
-  return ,$errs
 }
 function Pending-Reboot{
   try{
@@ -355,6 +356,7 @@ try {
 if (Pending-Reboot){ Log('※ 재부팅 보류 상태 감지: 일부 파일 잠금 가능'); $Warns.Add('pending_reboot') | Out-Null }
 
 # TEMP
+" + Phase("%TEMP% 정리") + @"
 Log('TEMP = ' + $rootTemp)
 $pre = Stat-Dir $rootTemp
 Log(('- 대상(탐색): {0}개(파일 {1}개), 용량: {2:N2} MB' -f $pre.Count, $pre.FileCount, $pre.SizeMB))
@@ -371,6 +373,7 @@ if (" + (includeWinTemp ? "$true" : "$false") + @") {
 }
 
 # Prefetch
+" + Phase("Prefetch 정리") + @"
 Log('Prefetch = ' + $pref)
 if (Test-Path $pref) {
   $preP = Stat-Dir $pref
@@ -388,7 +391,10 @@ if (Test-Path $shader) {
     $DeletedBytes += [int64]($preS.SizeBytes)
     $TouchedItems++
     Write-Output '__PROG:100:ShaderCache 삭제'
-  } catch { $FailCount++; $PendingPaths.Add($shader) | Out-Null; Log('- ShaderCache 실패: ' + $_.Exception.Message) }
+  } catch {
+    if ($_.Exception.Message -match '제한 도달') { Log('※ ' + $_.Exception.Message) }
+    else { $FailCount++; $PendingPaths.Add($shader) | Out-Null; Log('- ShaderCache 실패: ' + $_.Exception.Message) }
+  }
 } else { Log('- ShaderCache 없음') }
 
 # GPU/브라우저 캐시(프로필 전체)
@@ -399,6 +405,7 @@ $gpuGlobs = @(
 )
 foreach($g in $gpuGlobs){
   Get-ChildItem -Path $g -Force -ErrorAction SilentlyContinue | ForEach-Object {
+    $gpuDir = $_.FullName
     try{
       Check-Quota
       $preG = 0
@@ -407,8 +414,9 @@ foreach($g in $gpuGlobs){
       $DeletedBytes += [int64]$preG
       $TouchedItems++
     } catch {
-      $FailCount++; $PendingPaths.Add($_.FullName) | Out-Null
-      Log('- GPUCache 실패: ' + $_.FullName + ' — ' + $_.Exception.Message)
+      if ($_.Exception.Message -match '제한 도달') { Log('※ ' + $_.Exception.Message); break }
+      $FailCount++; $PendingPaths.Add($gpuDir) | Out-Null
+      Log('- GPUCache 실패: ' + $gpuDir + ' — ' + $_.Exception.Message)
     }
   }
 }
@@ -421,7 +429,7 @@ Log(('결과: 삭제대상/처리수={0}, 실패={1}, 증가 FreeSpace={2} MB' -
 # 실패 항목 재부팅 예약
 $scheduled = $false
 if ($FailCount -gt 0 -and $PendingPaths.Count -gt 0) {
-  $scheduled = Schedule-Reboot-Cleanup -Paths $PendingPaths
+  Schedule-Reboot-Cleanup -Paths $PendingPaths | ForEach-Object { if ($_ -is [bool]) { $scheduled = $_ } else { $_ } }
   if ($scheduled) {
     Log('※ 잠금된 항목을 다음 부팅 시 자동으로 정리하도록 예약했습니다.')
     Log('→ 원활한 정리를 위해 **재부팅**해 주세요.')
@@ -471,10 +479,10 @@ if ($UseJson){
             sb.AppendLine("$KillBrowserEngines = " + (kill ? "$true" : "$false"));
             sb.AppendLine("$AlsoProgramDataLogs = " + (pd ? "$true" : "$false"));
             // This is a C# interpolated verbatim string, so every PowerShell brace is doubled,
-            // while $names pass through unchanged. Try-RemoveDir skips a folder when any deny name
-            // appears anywhere in its full path, not only in the last segment. -match compares
-            // case-insensitively. Each report entry is added before the dry-run check, so previews
-            // and deletions are listed the same way.
+            // while $names pass through unchanged. Try-RemoveDir skips a folder whose own name is a
+            // deny name; -contains compares case-insensitively. Each report entry is added before
+            // the dry-run check, so previews and deletions are listed the same way. Reaching the
+            // time or size limit breaks out of the sweep loop that called them.
             sb.AppendLine($@"
 Log('== RC Safe AppData Cleaner ==')
 Log('DryRun = ' + $DryRun)
@@ -537,17 +545,20 @@ function Try-RemoveDir([string]$path) {{
     if (-not (Test-Path -LiteralPath $path)) {{ return }}
     $di = Get-Item -LiteralPath $path -ErrorAction SilentlyContinue
     if ($null -eq $di -or -not $di.PSIsContainer) {{ return }}
-    foreach ($deny in $DenyNames) {{ if ($di.FullName -match [Regex]::Escape($deny)) {{ return }} }}
+    if ($DenyNames -contains $di.Name) {{ return }}
 
     $size = Get-Size $di
     $Report.Add([pscustomobject]@{{ Path=$di.FullName; SizeBytes=$size; SizeMB=[math]::Round($size/1MB,2); Action=$(if ($DryRun) {{ 'Preview' }} else {{ 'Delete' }}) }})
     if (-not $DryRun) {{
       Check-Quota
-      Remove-Item -LiteralPath $di.FullName -Recurse -Force -ErrorAction SilentlyContinue
+      Remove-Item -LiteralPath $di.FullName -Recurse -Force -ErrorAction Stop
       $global:DeletedBytes += [int64]$size
       $global:TouchedItems++
     }}
-  }} catch {{ $global:FailCount++; $global:PendingPaths.Add($path) | Out-Null }}
+  }} catch {{
+    if ($_.Exception.Message -match '제한 도달') {{ Log('※ ' + $_.Exception.Message); break }}
+    $global:FailCount++; $global:PendingPaths.Add($path) | Out-Null
+  }}
 }}
 
 function Try-RemoveFile([string]$filePath) {{
@@ -557,11 +568,14 @@ function Try-RemoveFile([string]$filePath) {{
     $Report.Add([pscustomobject]@{{ Path=$fi.FullName; SizeBytes=$fi.Length; SizeMB=[math]::Round($fi.Length/1MB,2); Action=$(if ($DryRun) {{ 'Preview' }} else {{ 'Delete' }}) }})
     if (-not $DryRun) {{
       Check-Quota
-      Remove-Item -LiteralPath $fi.FullName -Force -ErrorAction SilentlyContinue
+      Remove-Item -LiteralPath $fi.FullName -Force -ErrorAction Stop
       $global:DeletedBytes += [int64]$fi.Length
       $global:TouchedItems++
     }}
-  }} catch {{ $global:FailCount++; $global:PendingPaths.Add($filePath) | Out-Null }}
+  }} catch {{
+    if ($_.Exception.Message -match '제한 도달') {{ Log('※ ' + $_.Exception.Message); break }}
+    $global:FailCount++; $global:PendingPaths.Add($filePath) | Out-Null
+  }}
 }}
 ");
             // 엔진 종료(옵션)
@@ -623,7 +637,7 @@ try {
 # 실패 항목 재부팅 예약
 $scheduled = $false
 if ($FailCount -gt 0 -and $PendingPaths.Count -gt 0 -and -not $DryRun) {
-  $scheduled = Schedule-Reboot-Cleanup -Paths $PendingPaths
+  Schedule-Reboot-Cleanup -Paths $PendingPaths | ForEach-Object { if ($_ -is [bool]) { $scheduled = $_ } else { $_ } }
   if ($scheduled) {
     Log('※ 잠금된 항목을 다음 부팅 시 자동으로 정리하도록 예약했습니다.')
     Log('→ 원활한 정리를 위해 **재부팅**해 주세요.')

@@ -126,7 +126,7 @@ function Try-Download([string[]]$Urls, [string]$Dest, [int]$Retries, [int]$Delay
         $job = Start-BitsTransfer -Source $u -Destination $TmpPath -Asynchronous -DisplayName 'DiscordSetup' -ErrorAction Stop
         $last = -1
         while ($true) {{
-          $j = Get-BitsTransfer -Id $job.Id -ErrorAction SilentlyContinue
+          $j = Get-BitsTransfer -JobId $job.JobId -ErrorAction SilentlyContinue
           if ($null -eq $j) {{ break }}
           if ($j.BytesTotal -gt 0) {{
             $pct = [int]([math]::Floor(($j.BytesTransferred * 100.0)/$j.BytesTotal))

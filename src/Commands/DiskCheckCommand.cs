@@ -52,7 +52,7 @@ public sealed class DiskCheckCommand : BaseCommand
             return $@"
 $ErrorActionPreference = 'Continue'
 {Phase("CHKDSK schedule /f /r")}
-chkdsk {drive}: /f /r /x | Out-Host
+chkdsk {drive}: /f /r /x
 Write-Output 'CHKDSK {drive}: scheduled with /f /r'
 ";
         }
@@ -62,7 +62,7 @@ Write-Output 'CHKDSK {drive}: scheduled with /f /r'
             return $@"
 $ErrorActionPreference = 'Continue'
 {Phase("CHKDSK /scan")}
-chkdsk {drive}: /scan | Out-Host
+chkdsk {drive}: /scan
 Write-Output 'CHKDSK {drive}: /scan done'
 ";
         }

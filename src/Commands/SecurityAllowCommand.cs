@@ -187,6 +187,7 @@ function Get-VendorRootsAggressive([string]$exe) {
       if ($parts.Length -ge 2) { [void]$vendorTokens.Add(($parts[0] + ' ' + $parts[1])) }
     }
   } catch {}
+  [void]$vendorTokens.Remove('')   # 라틴 문자가 없는 이름은 빈 단어가 됨
 
   function Get-UninstallRootsByVendorTokens([string[]]$tokens) {
     $roots = New-Object System.Collections.Generic.HashSet[string] ([StringComparer]::OrdinalIgnoreCase)

@@ -173,6 +173,7 @@ function Get-VendorRootsAggressive([string]$exe) {
       if ($parts.Length -ge 2) { [void]$vendorTokens.Add(($parts[0] + ' ' + $parts[1])) }
     }
   } catch {}
+  [void]$vendorTokens.Remove('')   # 라틴 문자가 없는 이름은 빈 단어가 됨
 
   # ==== Uninstall 레지스트리에서 설치 루트 수집 ====
   function Get-UninstallRootsByVendorTokens([string[]]$tokens) {

@@ -184,7 +184,7 @@ New-Item -ItemType Directory -Path $base -Force | Out-Null
 $Summary = @()
 
 # 1) SFC
-_Phase('SFC')
+_Phase('SFC 1/2')
 $sfcLog = Join-Path $base 'sfc_scannow.log'
 Invoke-CmdLogged -title 'SFC /SCANNOW' -cmdLine 'sfc /scannow' -logPath $sfcLog | ForEach-Object {{ if ($_ -is [int]) {{ $sfcEc = $_ }} else {{ $_ }} }}
 $Summary += ('SFC: ExitCode={{0}} Log={{1}}' -f $sfcEc, $sfcLog)
@@ -197,7 +197,7 @@ if ('{scanhealth}'.ToLower() -eq 'true') {{
     $Summary += ('DISM ScanHealth: ExitCode={{0}} Log={{1}}' -f $scanEc, $dismScanLog)
 }}
 
-_Phase('DISM_RESTOREHEALTH')
+_Phase('DISM RestoreHealth')
 $dismRestoreLog = Join-Path $base 'dism_restorehealth.log'
 Invoke-CmdLogged -title 'DISM /RestoreHealth' -cmdLine 'dism /online /cleanup-image /restorehealth' -logPath $dismRestoreLog | ForEach-Object {{ if ($_ -is [int]) {{ $restoreEc = $_ }} else {{ $_ }} }}
 $Summary += ('DISM RestoreHealth: ExitCode={{0}} Log={{1}}' -f $restoreEc, $dismRestoreLog)

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Management.Automation;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using Vallaza.Agent.Service.Commands;
 
@@ -61,6 +63,8 @@ public sealed class CommandRunner
                 }
                 else if (line.StartsWith("__WARN"))
                     Emit(new { type = "warn", text = MarkerText(line, "__WARN") });
+                else if (Percent.Match(line) is { Success: true } m)
+                    Emit(new { type = "progress", progress = (int)Math.Round(double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)), text = line });
                 else
                     Emit(new { type = "log", text = line });
             }
@@ -94,6 +98,9 @@ public sealed class CommandRunner
         Emit(new { type = "done", exitCode, ok = exitCode == 0 && !failed, progress = 100 });
         events.TryComplete();
     }
+
+    /// <summary>A number directly followed by %, as in "42%" or DISM's "[==== 10.0% ====]".</summary>
+    private static readonly Regex Percent = new(@"(\d+(?:\.\d+)?)%");
 
     private static string MarkerText(string line, string marker) => line[marker.Length..].TrimStart(':', ' ');
 

@@ -97,7 +97,8 @@ public class RulesTests
             Write-Output '__EC:3'
             Write-Warning 'careful'
             Write-Progress -Activity 'copy' -Status 'a.txt' -PercentComplete 20
-            Write-Output 'plain'
+            Write-Output '[=====      42.6%      ]'
+            Write-Output 'plain %TEMP%'
             """, new() { ["path"] = "C:\\x" });
 
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "phase"
@@ -106,8 +107,10 @@ public class RulesTests
             && e.GetProperty("progress").GetInt32() == 40 && e.GetProperty("text").GetString() == "반쯤");
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "json" && e.GetProperty("data").GetProperty("freed").GetInt32() == 3);
         Assert.Contains("copy a.txt", events.Texts("progress"));
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "progress"
+            && e.GetProperty("progress").GetInt32() == 43 && e.GetProperty("text").GetString() == "[=====      42.6%      ]");
         Assert.Equal(new[] { "SKIP C:\\x", "[WARN] careful" }, events.Texts("warn"));
-        Assert.Equal(new[] { "plain" }, events.Texts("log"));
+        Assert.Equal(new[] { "plain %TEMP%" }, events.Texts("log"));
         var done = events.Done();
         Assert.Equal(3, done.GetProperty("exitCode").GetInt32());
         Assert.False(done.GetProperty("ok").GetBoolean());

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Vallaza.Agent.Service.Commands;
 
 namespace Vallaza.Agent.Service.Tests;
@@ -65,7 +67,7 @@ public class ScriptMendsTests
             + script[script.IndexOf("_Phase('DISM_STARTCOMPONENTCLEANUP')")..]);
 
         var lines = events.Texts("log").ToList();
-        Assert.Single(lines, "scan 10%");
+        Assert.Single(events.Texts("progress"), "scan 10%");
         Assert.Contains("[ERR] oops", lines);
         Assert.Contains(" - ExitCode = 3", lines);
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "phase" && e.GetProperty("name").GetString()!.StartsWith("BEGIN_"));
@@ -135,8 +137,58 @@ public class ScriptMendsTests
         Assert.DoesNotContain(failed.Texts("log"), t => t.StartsWith("다운로드 성공"));
 
         var fetched = await Runs.OfScript("function Invoke-WebRequest($Uri, $OutFile) { Set-Content -Path $OutFile -Value ('x' * 20) }\n" + download);
-        Assert.Contains("100%", fetched.Texts("log"));
+        Assert.Contains(fetched, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 100);
         Assert.Contains(fetched.Texts("log"), t => t.StartsWith("다운로드 성공"));
+
+        // BITS reports its progress and its job is completed.
+        var bits = await Runs.OfScript("""
+            function Start-BitsTransfer { [CmdletBinding()] param($Source, $Destination, [switch]$Asynchronous, $DisplayName) $global:dest = $Destination; [pscustomobject]@{ JobId = [guid]::Empty } }
+            function Get-BitsTransfer {
+              [CmdletBinding()] param([guid[]]$JobId, [string[]]$Name, [switch]$AllUsers)
+              if ($JobId -notcontains [guid]::Empty) { return }
+              if (-not $global:polled) { $global:polled = $true; return [pscustomobject]@{ JobState = 'Transferring'; BytesTotal = 20; BytesTransferred = 5 } }
+              Set-Content -Path $global:dest -Value ('x' * 20)
+              [pscustomobject]@{ JobState = 'Transferred'; BytesTotal = 20; BytesTransferred = 20 }
+            }
+            function Complete-BitsTransfer { [CmdletBinding()] param($BitsJob) Write-Host 'completed' }
+            function Invoke-WebRequest { }
+
+            """ + download);
+        Assert.Contains(bits, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 25);
+        Assert.Contains("completed", bits.Texts("log"));
+        Assert.Contains(bits.Texts("log"), t => t.StartsWith("다운로드 성공"));
+    }
+
+    [Fact]
+    public async Task Disk_check_passes_chkdsks_report_on()
+    {
+        foreach (var mode in new[] { "scan", "fix" })
+        {
+            var script = new DiskCheckCommand().BuildScript(new() { ["drive"] = "D", ["mode"] = mode }, withPhaseMarkers: true);
+            var events = await Runs.OfScript("function chkdsk { 'Stage 1: Examining basic file system structure ...'; 'Progress: 5 of 10 done; Stage: 50%; Total: 25%' }\n" + script);
+            Assert.Contains("Stage 1: Examining basic file system structure ...", events.Texts("log"));
+            Assert.Contains(events, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 50);
+        }
+    }
+
+    [Theory]
+    [InlineData(typeof(SecurityAllowCommand))]
+    [InlineData(typeof(SecurityBlockCommand))]
+    public async Task Security_scripts_take_no_empty_vendor_word(Type command)
+    {
+        var dir = TempDir();
+        var exe = Path.Combine(dir, "app", "a.exe");
+        var service = Path.Combine(TempDir(), "svc.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.WriteAllText(exe, "");
+        File.WriteAllText(service, "");
+        var script = ((ICommand)Activator.CreateInstance(command)!).BuildScript(new() { ["programs"] = "x" }, withPhaseMarkers: true);
+        var events = await Runs.OfScript(
+            "function Get-Item { [CmdletBinding()] param($LiteralPath) [pscustomobject]@{ VersionInfo = [pscustomobject]@{ CompanyName = '(주)테스트' } } }\n"
+            + $"function Get-CimInstance([string]$ClassName) {{ [pscustomobject]@{{ PathName = '\"{service}\" -k svc' }} }}\nfunction schtasks {{ }}\n"
+            + Between(script, "function Get-VendorRootsAggressive", "$normInputs = @()")
+            + $"Get-VendorRootsAggressive {Quote(exe)} | ForEach-Object {{ 'root ' + $_ }}");
+        Assert.Equal(new[] { "root " + dir, "root " + Path.Combine(dir, "app") }, events.Texts("log"));
     }
 
     private static string AppUninstallFunctions()
@@ -167,8 +219,11 @@ public class ScriptMendsTests
               Write-Host "launch $FilePath|$ArgumentList"
               [pscustomobject]@{ ExitCode = 0 }
             }
-            function Get-AppxPackage { [CmdletBinding()] param([switch]$AllUsers, $Package) [pscustomobject]@{ Name = $Package } }
-            function Remove-AppxPackage { [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [switch]$AllUsers) }
+            function Get-AppxPackage {
+              [CmdletBinding()] param([switch]$AllUsers, $Name, $Publisher, [ValidateSet('Main', 'Framework', 'Resource', 'Bundle', 'Optional')]$PackageTypeFilter)
+              'Other_1', 'Store_1' | ForEach-Object { [pscustomobject]@{ PackageFullName = $_ } }
+            }
+            function Remove-AppxPackage { [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [switch]$AllUsers) process { Write-Host "remove $($InputObject.PackageFullName)" } }
             $matched = @(
               [pscustomobject]@{ Kind = 'Win32'; Name = 'NoCmd' },
               [pscustomobject]@{ Kind = 'Win32'; Name = 'Quoted'; UninstallString = '"C:\X\u.exe" /x' },
@@ -183,8 +238,48 @@ public class ScriptMendsTests
         Assert.Contains("[OK] 제거 시도 완료: NoCmd", logs);
         Assert.Contains("[OK] Appx 제거 완료: Store", logs);
         Assert.Contains("__APPLY appx \"Store\"", logs);
+        Assert.Single(logs, t => t.StartsWith("remove "));
+        Assert.Contains("remove Store_1", logs);
         Assert.Equal(new[] { "제거 명령이 없습니다: NoCmd", "종료코드 -1 : Broken" }, events.Texts("warn"));
         Assert.Equal(new[] { "제거 실행 실패: Broken : not found" }, events.Texts("error"));
+    }
+
+    [Fact]
+    public async Task App_uninstall_lists_every_users_uninstall_keys()
+    {
+        var events = await Runs.OfScript(AppUninstallFunctions() + """
+            function Get-ChildItem {
+              [CmdletBinding()] param([Parameter(Position = 0)][string]$Path)
+              if ($Path -eq 'Registry::HKEY_USERS') {
+                'S-1-5-18', 'S-1-5-21-1-2-3-1001', 'S-1-5-21-1-2-3-1001_Classes' | ForEach-Object { [pscustomobject]@{ Name = "HKEY_USERS\$_"; PSChildName = $_ } }
+              } elseif ($Path -eq 'Registry::HKEY_USERS\S-1-5-21-1-2-3-1001\Software\Microsoft\Windows\CurrentVersion\Uninstall') {
+                [pscustomobject]@{ PSPath = 'user-key' }
+              }
+            }
+            function Get-ItemProperty { [CmdletBinding()] param([string]$Path) if ($Path -eq 'user-key') { [pscustomobject]@{ DisplayName = 'User App' } } }
+            Get-InstalledApps | ForEach-Object { 'app ' + $_.Name }
+            """);
+        Assert.Equal(new[] { "app User App" }, events.Texts("log"));
+    }
+
+    [Fact]
+    public async Task App_uninstall_removes_the_apps_key_and_with_force_the_publishers_keys()
+    {
+        var script = new AppUninstallCommand().BuildScript(new() { ["programs"] = "x" }, withPhaseMarkers: true);
+        var events = await Runs.OfScript(AppUninstallFunctions() + """
+            function Get-ChildItem {
+              [CmdletBinding()] param([Parameter(Position = 0)][string]$Path)
+              if ($Path -eq 'HKLM:\SOFTWARE') { [pscustomobject]@{ Name = 'HKEY_LOCAL_MACHINE\SOFTWARE\Acme'; PSPath = 'Microsoft.PowerShell.Core\Registry::HKEY_LOCAL_MACHINE\SOFTWARE\Acme' } }
+            }
+            function Remove-Item { [CmdletBinding()] param([string]$LiteralPath, [switch]$Recurse, [switch]$Force) Write-Host "remove $LiteralPath" }
+            $doVendor = $true; $doForce = $true
+            $matched = @([pscustomobject]@{ Kind = 'Win32'; Name = 'Tool'; Publisher = 'Acme'; PSPath = 'Microsoft.PowerShell.Core\Registry::HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Tool' })
+
+            """ + Between(script, "# Win32 잔재 정리", "Write-Output (\"__DONE"));
+        Assert.Equal(new[] {
+            @"remove Microsoft.PowerShell.Core\Registry::HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Tool",
+            @"__CLEAN reg Microsoft.PowerShell.Core\Registry::HKEY_LOCAL_MACHINE\SOFTWARE\Acme",
+            @"remove Microsoft.PowerShell.Core\Registry::HKEY_LOCAL_MACHINE\SOFTWARE\Acme" }, events.Texts("log"));
     }
 
     [Fact]
@@ -194,5 +289,126 @@ public class ScriptMendsTests
         var events = await Runs.OfScript(AppUninstallFunctions()
             + $"Write-Output ('safe ' + (Is-SafePath {Quote(data)}) + ' ' + (Is-SafePath {Quote(data + "/")}) + ' ' + (Is-SafePath {Quote(data + "/Acme")}) + ' ' + (Is-SafePath {Quote(data + "x")}))");
         Assert.Contains("safe False False True False", events.Texts("log"));
+    }
+
+    [Fact]
+    public void Each_commands_phases_step_its_estimator()
+    {
+        foreach (var cmd in new ICommand[] { new WinRepairBasicCommand(), new StoreCacheResetCommand(), new StorageOptimizeCommand(), new CleanupTempCommand(), new CleanupComponentsCommand() })
+        {
+            var estimator = ProgressEstimator.For(cmd.Name);
+            var script = cmd.BuildScript(new() { ["drive"] = "C" }, withPhaseMarkers: true);
+            var steps = Regex.Matches(script, @"__PHASE:\s*([^""$]+)""|_Phase\('([^']+)'\)")
+                .Select(m => estimator.Step((m.Groups[1].Value + m.Groups[2].Value).Trim())).ToList();
+            Assert.True(steps.Max() > 0, cmd.Name);
+        }
+    }
+
+    /// <summary>cleanup_temp's script with every folder it reads from the environment made under a fresh folder.</summary>
+    private static (string Script, string Home) CleanupTemp(Dictionary<string, string> args)
+    {
+        var home = TempDir();
+        var script = new CleanupTempCommand().BuildScript(args, withPhaseMarkers: true).Replace("$env:USERNAME", "'user'");
+        foreach (var name in new[] { "TEMP", "ProgramData", "APPDATA", "LOCALAPPDATA", "SystemRoot" })
+        {
+            Directory.CreateDirectory(Path.Combine(home, name));
+            script = script.Replace("$env:" + name, Quote(Path.Combine(home, name)));
+        }
+        Assert.DoesNotContain("$env:", script);
+        // A delete of a path with "locked" in it fails as a file in use does.
+        return ("""
+            function Remove-Item {
+              [CmdletBinding()] param([string]$LiteralPath, [switch]$Recurse, [switch]$Force)
+              if ($LiteralPath -like '*locked*') { Write-Error "The process cannot access '$LiteralPath' because it is being used by another process."; return }
+              Microsoft.PowerShell.Management\Remove-Item @PSBoundParameters
+            }
+
+            """ + script, home);
+    }
+
+    private static string OldFile(string dir, string name, int bytes = 1 << 20)
+    {
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, name);
+        File.WriteAllBytes(path, new byte[bytes]);
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-3));
+        return path;
+    }
+
+    private static JsonElement Summary(List<JsonElement> events) => events.Single(e => e.GetProperty("type").GetString() == "json").GetProperty("data");
+
+    [Fact]
+    public async Task Cleanup_temp_counts_its_deletes_and_failures_in_both_modes()
+    {
+        var (script, home) = CleanupTemp(new());
+        var temp = Path.Combine(home, "TEMP");
+        var old = OldFile(temp, "old.tmp");
+        var locked = OldFile(temp, "locked.tmp");
+        File.WriteAllText(Path.Combine(temp, "new.tmp"), "x");
+        var gpu = Path.Combine(home, "LOCALAPPDATA", "Google", "Chrome", "User Data", "locked", "GPUCache");
+        Directory.CreateDirectory(gpu);
+
+        var events = await Runs.OfScript(script);
+        var logs = events.Texts("log").ToList();
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(Path.Combine(temp, "new.tmp")));
+        Assert.Contains(logs, t => t.StartsWith($"- GPUCache 실패: {gpu} — The process cannot access"));
+        Assert.Contains(logs, t => t.StartsWith("RebootCleanup: "));
+        Assert.DoesNotContain(logs, t => t.StartsWith("System.Collections"));
+        var summary = Summary(events);
+        Assert.Equal((1, 1.0, 2), (summary.GetProperty("touched").GetInt32(), summary.GetProperty("deletedMB").GetDouble(), summary.GetProperty("fail").GetInt32()));
+        Assert.True(summary.GetProperty("scheduledRebootCleanup").ValueKind is JsonValueKind.True or JsonValueKind.False);
+        var list = Directory.GetFiles(Path.Combine(home, "ProgramData"), "RC_RebootCleanup_*.txt").Single();
+        Assert.Equal(new[] { gpu, locked }, File.ReadAllLines(list));
+
+        // Safe mode: a browser cache under "User Data" goes, a folder with a deny name stays, and a failed delete counts.
+        (script, home) = CleanupTemp(new() { ["safe"] = "true", ["dryRun"] = "false", ["kill"] = "false" });
+        var data = Path.Combine(home, "LOCALAPPDATA", "Google", "Chrome", "User Data");
+        var cache = Path.GetDirectoryName(OldFile(Path.Combine(data, "Default", "Cache"), "f"));
+        OldFile(Path.Combine(data, "locked", "Cache"), "f");
+        var storage = Path.Combine(home, "LOCALAPPDATA", "Vallaza", "WebView2Profile", "Storage");
+        Directory.CreateDirectory(storage);
+        OldFile(Path.Combine(home, "LOCALAPPDATA", "Microsoft", "Windows", "WebCache"), "locked.dat");
+
+        events = await Runs.OfScript(script);
+        Assert.False(Directory.Exists(cache));
+        Assert.True(Directory.Exists(storage));
+        summary = Summary(events);
+        Assert.Equal((1, 1.0), (summary.GetProperty("touched").GetInt32(), summary.GetProperty("deletedMB").GetDouble()));
+        Assert.Equal(3, summary.GetProperty("fail").GetInt32());
+    }
+
+    [Fact]
+    public async Task Cleanup_temp_ends_a_sweep_at_the_limit()
+    {
+        var (script, home) = CleanupTemp(new() { ["limitMB"] = "1" });
+        var files = new[] { "a.tmp", "b.tmp" }.Select(n => OldFile(Path.Combine(home, "TEMP"), n)).ToArray();
+        var caches = new[] { "Microsoft/Windows/ShaderCache", "Google/Chrome/User Data/Default/GPUCache" }.Select(d => Path.Combine(home, "LOCALAPPDATA", d)).ToArray();
+        foreach (var dir in caches) Directory.CreateDirectory(dir);
+
+        var events = await Runs.OfScript(script);
+        Assert.Equal(new[] { false, true }, files.Select(File.Exists));
+        Assert.All(caches, dir => Assert.True(Directory.Exists(dir)));
+        Assert.Equal(3, events.Texts("log").Count(t => t == "※ 용량 제한 도달"));
+        Assert.Equal((1, 0), (Summary(events).GetProperty("touched").GetInt32(), Summary(events).GetProperty("fail").GetInt32()));
+
+        (script, home) = CleanupTemp(new() { ["safe"] = "true", ["dryRun"] = "false", ["kill"] = "false", ["limitMB"] = "1" });
+        var data = Path.Combine(home, "LOCALAPPDATA", "Google", "Chrome", "User Data");
+        files = new[] { "Default", "Profile 2" }.Select(p => OldFile(Path.Combine(data, p, "Cache"), "f")).ToArray();
+
+        events = await Runs.OfScript(script);
+        Assert.Equal(new[] { false, true }, files.Select(File.Exists));
+        Assert.Contains("※ 용량 제한 도달", events.Texts("log"));
+        Assert.Equal((1, 0), (Summary(events).GetProperty("touched").GetInt32(), Summary(events).GetProperty("fail").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Cleanup_temp_removes_its_lock_when_the_session_exits()
+    {
+        var (script, home) = CleanupTemp(new());
+        var events = await Runs.OfScript(script[..script.IndexOf("function Stop-DevIfNeeded")]
+            + "Write-Output ('lock ' + (Test-Path -LiteralPath $LockFile))\nNew-Event PowerShell.Exiting | Out-Null\nStart-Sleep -Milliseconds 200");
+        Assert.Contains("lock True", events.Texts("log"));
+        Assert.False(File.Exists(Path.Combine(home, "TEMP", "RC_CleanupTemp_user.lock")));
     }
 }

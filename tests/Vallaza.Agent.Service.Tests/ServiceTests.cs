@@ -54,7 +54,8 @@ public class ServiceTests : IClassFixture<WebApplicationFactory<Program>>
     [Fact]
     public async Task Run_streams_phase_log_error_and_done()
     {
-        var events = await RunAndStream("disk_check", new() { ["drive"] = "d:" });
+        // Argument names ignore case.
+        var events = await RunAndStream("disk_check", new() { ["Drive"] = "d:" });
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "phase" && e.GetProperty("name").GetString() == "CHKDSK /scan");
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "log" && e.GetProperty("text").GetString() == "CHKDSK D: /scan done");
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "error" && e.GetProperty("text").GetString()!.Contains("chkdsk"));
