@@ -33,6 +33,9 @@ public static class Runs
     public static IEnumerable<string> Texts(this List<JsonElement> events, string type)
         => events.Where(e => e.GetProperty("type").GetString() == type).Select(e => e.GetProperty("text").GetString()!);
 
+    public static IEnumerable<int> Progresses(this List<JsonElement> events)
+        => events.Where(e => e.GetProperty("type").GetString() == "progress").Select(e => e.GetProperty("progress").GetInt32());
+
     public static JsonElement Done(this List<JsonElement> events) => events.Single(e => e.GetProperty("type").GetString() == "done");
 }
 

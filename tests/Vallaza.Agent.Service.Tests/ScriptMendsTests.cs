@@ -137,7 +137,7 @@ public class ScriptMendsTests
         Assert.DoesNotContain(failed.Texts("log"), t => t.StartsWith("다운로드 성공"));
 
         var fetched = await Runs.OfScript("function Invoke-WebRequest($Uri, $OutFile) { Set-Content -Path $OutFile -Value ('x' * 20) }\n" + download);
-        Assert.Contains(fetched, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 100);
+        Assert.Contains(100, fetched.Progresses());
         Assert.Contains(fetched.Texts("log"), t => t.StartsWith("다운로드 성공"));
 
         // BITS reports its progress and its job is completed.
@@ -154,7 +154,7 @@ public class ScriptMendsTests
             function Invoke-WebRequest { }
 
             """ + download);
-        Assert.Contains(bits, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 25);
+        Assert.Contains(25, bits.Progresses());
         Assert.Contains("completed", bits.Texts("log"));
         Assert.Contains(bits.Texts("log"), t => t.StartsWith("다운로드 성공"));
     }
@@ -167,7 +167,7 @@ public class ScriptMendsTests
             var script = new DiskCheckCommand().BuildScript(new() { ["drive"] = "D", ["mode"] = mode }, withPhaseMarkers: true);
             var events = await Runs.OfScript("function chkdsk { 'Stage 1: Examining basic file system structure ...'; 'Progress: 5 of 10 done; Stage: 50%; Total: 25%' }\n" + script);
             Assert.Contains("Stage 1: Examining basic file system structure ...", events.Texts("log"));
-            Assert.Contains(events, e => e.GetProperty("type").GetString() == "progress" && e.GetProperty("progress").GetInt32() == 50);
+            Assert.Contains(50, events.Progresses());
         }
     }
 
@@ -390,7 +390,8 @@ public class ScriptMendsTests
         Assert.Equal(new[] { false, true }, files.Select(File.Exists));
         Assert.All(caches, dir => Assert.True(Directory.Exists(dir)));
         Assert.Equal(3, events.Texts("log").Count(t => t == "※ 용량 제한 도달"));
-        Assert.Equal((1, 0), (Summary(events).GetProperty("touched").GetInt32(), Summary(events).GetProperty("fail").GetInt32()));
+        var summary = Summary(events);
+        Assert.Equal((1, 0), (summary.GetProperty("touched").GetInt32(), summary.GetProperty("fail").GetInt32()));
 
         (script, home) = CleanupTemp(new() { ["safe"] = "true", ["dryRun"] = "false", ["kill"] = "false", ["limitMB"] = "1" });
         var data = Path.Combine(home, "LOCALAPPDATA", "Google", "Chrome", "User Data");
@@ -399,7 +400,8 @@ public class ScriptMendsTests
         events = await Runs.OfScript(script);
         Assert.Equal(new[] { false, true }, files.Select(File.Exists));
         Assert.Contains("※ 용량 제한 도달", events.Texts("log"));
-        Assert.Equal((1, 0), (Summary(events).GetProperty("touched").GetInt32(), Summary(events).GetProperty("fail").GetInt32()));
+        summary = Summary(events);
+        Assert.Equal((1, 0), (summary.GetProperty("touched").GetInt32(), summary.GetProperty("fail").GetInt32()));
     }
 
     [Fact]
