@@ -210,7 +210,7 @@ $out = schtasks /Create /TN $taskId /SC ONLOGON /RL $rl /TR ""$tr"" /F 2>&1
       $cmdPath = Join-Path $startup ($taskId + '.cmd')
       $cmdContent = @""
 @echo off
-powershell -NoProfile -ExecutionPolicy Bypass -Command ""try { `$p=Get-Content -LiteralPath '$listFile'; foreach(`$i in `$p){ try{ Remove-Item -LiteralPath `$i -Recurse -Force -ErrorAction SilentlyContinue }catch{} } & Remove-Item '$listFile' -Force -ErrorAction SilentlyContinue } catch {}""
+powershell -NoProfile -ExecutionPolicy Bypass -Command ""try { `$p=Get-Content -LiteralPath '$listFile'; foreach(`$i in `$p){ try{ Remove-Item -LiteralPath `$i -Recurse -Force -ErrorAction SilentlyContinue }catch{} }; Remove-Item '$listFile' -Force -ErrorAction SilentlyContinue } catch {}""
 del ""%~f0"" /f /q
 ""@
       Set-Content -LiteralPath $cmdPath -Encoding ASCII -Value $cmdContent

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Vallaza.Agent.Service.Commands;
 
@@ -25,7 +26,7 @@ public sealed class DiscordReinstallCommand : ICommand
         error = null;
         // Missing keys are written into the caller's dictionary, so BuildScript can index all four
         // keys without checks. Supplied values are kept as given and are only type-checked or
-        // checked for blank.
+        // checked for blank; the file must be a bare name, so the setup stays in Downloads.
         foreach (var kv in AllowedArgs)
             if (!args.ContainsKey(kv.Key)) args[kv.Key] = kv.Value;
 
@@ -33,6 +34,7 @@ public sealed class DiscordReinstallCommand : ICommand
         if (!int.TryParse(args["retry_delay_ms"], out _)) { error = "retry_delay_ms must be int"; return false; }
         if (!long.TryParse(args["min_size"], out _)) { error = "min_size must be long"; return false; }
         if (string.IsNullOrWhiteSpace(args["file"])) { error = "file required"; return false; }
+        if (args["file"].IndexOfAny(new[] { '\\', '/', ':' }) >= 0 || args["file"].Trim() is "." or "..") { error = "file must be a file name"; return false; }
         return true;
     }
 
@@ -47,9 +49,9 @@ public sealed class DiscordReinstallCommand : ICommand
         // With markers off this yields an empty string and leaves a blank line in the script.
         string PHASE(string name) => withPhaseMarkers ? $"Write-Output \"__PHASE:{name}\"" : "";
 
-        // Single quotes are doubled because the name sits inside a single-quoted PowerShell
-        // literal: a'b.exe becomes 'a''b.exe'.
-        var fileName = (args["file"] ?? "").Replace("'", "''");
+        // Single quotes, typographic ones too, are doubled because the name sits inside a
+        // single-quoted PowerShell literal: a'b.exe becomes 'a''b.exe'.
+        var fileName = Regex.Replace(args["file"] ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0");
         // int.Parse throws here if SanitizeArgs was skipped or rejected the arguments.
         var retries = int.Parse(args["retries"]);
         // This value is also written literally into the retry sleep inside the download function,
@@ -136,6 +138,7 @@ function Try-Download([string[]]$Urls, [string]$Dest, [int]$Retries, [int]$Delay
           Start-Sleep -Milliseconds 200
         }}
         if ($j -and $j.JobState -eq 'Transferred') {{ Complete-BitsTransfer -BitsJob $j -ErrorAction SilentlyContinue }}
+        elseif ($j) {{ Remove-BitsTransfer -BitsJob $j -ErrorAction SilentlyContinue }}
       }} catch {{ }}
 
       if (!(Test-FileMinSize $TmpPath $MinBytes)) {{

@@ -49,10 +49,11 @@ public sealed class DiskCheckCommand : BaseCommand
         if (mode == "fix")
         {
             // 부팅 예약 CHKDSK. S드라이브 등 락 걸리면 자동으로 '다음 부팅'에 실행됨.
+            // chkdsk's yes/no question is answered Y on its input, since no one is there to answer.
             return $@"
 $ErrorActionPreference = 'Continue'
 {Phase("CHKDSK schedule /f /r")}
-chkdsk {drive}: /f /r /x
+'Y' | chkdsk {drive}: /f /r /x
 Write-Output 'CHKDSK {drive}: scheduled with /f /r'
 ";
         }

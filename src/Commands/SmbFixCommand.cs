@@ -31,8 +31,9 @@ public sealed class SmbFixCommand : ICommand {
         sb.Append(Phase("SMB2 활성"));
         sb.AppendLine("Set-SmbServerConfiguration -EnableSMB2Protocol $true -Force");
         sb.Append(Phase("방화벽 규칙 활성"));
-        // SilentlyContinue keeps this step from stopping the script under Stop.
-        sb.AppendLine("Set-NetFirewallRule -DisplayGroup \"File and Printer Sharing\" -Enabled True -ErrorAction SilentlyContinue | Out-Null");
+        // The group is named by its resource id, which reads the same in every display language;
+        // a failure here stops the script under Stop and fails the run.
+        sb.AppendLine("Set-NetFirewallRule -Group \"@FirewallAPI.dll,-28502\" -Enabled True | Out-Null");
         return sb.ToString();
     }
 }

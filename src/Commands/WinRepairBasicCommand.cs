@@ -214,13 +214,14 @@ if ($WU_Do) {{
 
         $sd = 'C:\Windows\SoftwareDistribution'
         $cr = 'C:\Windows\System32\catroot2'
-        if (Test-Path $sd) {{ Rename-Item $sd ($sd + '.bak_' + $ts) -ErrorAction SilentlyContinue }}
-        if (Test-Path $cr) {{ Rename-Item $cr ($cr + '.bak_' + $ts) -ErrorAction SilentlyContinue }}
+        if (Test-Path $sd) {{ Rename-Item $sd ($sd + '.bak_' + $ts) -ErrorAction SilentlyContinue -ErrorVariable +wuErr }}
+        if (Test-Path $cr) {{ Rename-Item $cr ($cr + '.bak_' + $ts) -ErrorAction SilentlyContinue -ErrorVariable +wuErr }}
 
         Write-Output 'WU 서비스 시작...'
         net start cryptsvc | Out-Null
         net start bits | Out-Null
         net start wuauserv | Out-Null
+        if ($wuErr) {{ throw $wuErr[0] }}
 
         $Summary += 'WU Reset: OK (서비스 재시작 및 캐시 재생성)'
         Write-Output '__EC:0'

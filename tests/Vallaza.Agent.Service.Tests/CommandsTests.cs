@@ -97,10 +97,11 @@ public class CommandsTests
     public void Discord_reinstall_fills_defaults_and_checks_numbers()
     {
         Assert.Equal("retries must be int", Refusal(Command("discord_reinstall"), new() { ["retries"] = "x" }));
-        var args = new Dictionary<string, string> { ["file"] = "a'b.exe" };
+        Assert.Equal("file must be a file name", Refusal(Command("discord_reinstall"), new() { ["file"] = "..\\DiscordSetup.exe" }));
+        var args = new Dictionary<string, string> { ["file"] = "a'b’c.exe" };
         var s = Script(Command("discord_reinstall"), args);
         Assert.Equal("10485760", args["min_size"]);
-        Assert.Contains("$SetupName = 'a''b.exe'", s);
+        Assert.Contains("$SetupName = 'a''b’’c.exe'", s);
     }
 
     [Fact]
@@ -151,7 +152,7 @@ public class CommandsTests
     {
         var s = Script(Command("smb_fix"), new());
         InOrder(s, "exit 5", "Set-SmbServerConfiguration -EnableSMB2Protocol $true");
-        Assert.Contains("-DisplayGroup \"File and Printer Sharing\" -Enabled True", s);
+        Assert.Contains("-Group \"@FirewallAPI.dll,-28502\" -Enabled True", s);
     }
 
     [Fact]

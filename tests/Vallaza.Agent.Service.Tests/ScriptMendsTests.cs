@@ -165,10 +165,24 @@ public class ScriptMendsTests
         foreach (var mode in new[] { "scan", "fix" })
         {
             var script = new DiskCheckCommand().BuildScript(new() { ["drive"] = "D", ["mode"] = mode }, withPhaseMarkers: true);
-            var events = await Runs.OfScript("function chkdsk { 'Stage 1: Examining basic file system structure ...'; 'Progress: 5 of 10 done; Stage: 50%; Total: 25%' }\n" + script);
+            var events = await Runs.OfScript("function chkdsk { 'Stage 1: Examining basic file system structure ...'; 'Progress: 5 of 10 done; Stage: 50%; Total: 25%'; \"answer $input\" }\n" + script);
             Assert.Contains("Stage 1: Examining basic file system structure ...", events.Texts("log"));
             Assert.Contains(50, events.Progresses());
+            Assert.Contains(mode == "fix" ? "answer Y" : "answer ", events.Texts("log"));
         }
+    }
+
+    [Fact]
+    public async Task Smb_fix_fails_when_the_firewall_step_fails()
+    {
+        var script = new SmbFixCommand().BuildScript(new(), withPhaseMarkers: true);
+        var events = await Runs.OfScript("""
+            function Set-SmbServerConfiguration { [CmdletBinding()] param($EnableSMB2Protocol, [switch]$Force) }
+            function Set-NetFirewallRule { [CmdletBinding()] param($Group, $DisplayGroup, $Enabled) Write-Error 'No rules found' }
+
+            """ + string.Join("\n", script.Split('\n').Where(l => !l.Contains("IsInRole"))));
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "phase" && e.GetProperty("name").GetString() == "방화벽 규칙 활성");
+        Assert.False(events.Done().GetProperty("ok").GetBoolean());
     }
 
     [Theory]
