@@ -91,8 +91,8 @@ namespace Vallaza.Agent.Service.Commands
             sb.Append(Phase("준비"));
             // Both sides of a match fold whitespace runs and NBSP-like spaces to one space and are
             // lowercased. A pattern without * is wrapped as *pattern*, so "foo" matches "My Foo
-            // App". Win32 entries flagged SystemComponent=1 are never listed. Entries with the
-            // same display name collapse to one. A Win32 uninstall prefers QuietUninstallString.
+            // App". Win32 entries flagged SystemComponent=1 are never listed. Win32 entries with the
+            // same display name collapse to one; store packages stay one per full name. A Win32 uninstall prefers QuietUninstallString.
             // MSI commands become /x {GUID} /qn /norestart. An exe path gets /S unless a silent
             // switch is already there. The result is the exit code, 0 when no command exists, or
             // -1 when launch fails. Folder deletion is limited to folders below Program Files,
@@ -213,7 +213,7 @@ function Get-AppxList() {
       }
     }
   } catch {}
-  return $list | Sort-Object Name -Unique
+  return $list | Sort-Object Name, PackageFullName -Unique
 }
 
 # 벤더 루트 추정(Win32 전용)

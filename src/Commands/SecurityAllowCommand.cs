@@ -142,12 +142,13 @@ function Get-VendorRootsAggressive([string]$exe) {
   if (-not (Test-Path $exe -PathType Leaf)) { return @() }
   $dir = Split-Path -Parent $exe
   try { [void]$roots.Add((Split-Path -Parent $exe)) } catch {}
-  try { [void]$roots.Add((Split-Path -Parent (Split-Path -Parent $exe))) } catch {}
 
   $pf   = [Environment]::GetFolderPath('ProgramFiles')
   $pf86 = [Environment]::GetFolderPath('ProgramFilesX86')
   $pd   = [Environment]::GetFolderPath('CommonApplicationData')
   $bases = @($pf,$pf86,$pd) | Where-Object { $_ -and (Test-Path $_ -PathType Container) }
+  # 상위 폴더(벤더 폴더)는 드라이브 루트, ProgramFiles/ProgramData, 사용자 폴더 자체면 제외(그 아래 전부가 대상이 됨)
+  try { $gp = Split-Path -Parent $dir; if ((Split-Path -Parent $gp) -and $bases -notcontains $gp -and (Split-Path -Parent $gp) -ne (Split-Path -Parent $env:PUBLIC)) { [void]$roots.Add($gp) } } catch {}
 
   foreach ($b in $bases) {
     $b2 = $b.TrimEnd('\')
@@ -337,9 +338,8 @@ if ($targets.Count -eq 0) { throw '대상 EXE를 찾지 못했습니다.' }
 
             // ===== apply (RC Sec prefix + allow create ONLY) =====
             sb.Append(Phase("apply"));
-            // Rule names carry only the file name, so two targets with the same file name in
-            // different folders share a display name, and the later one's allow rules replace the
-            // earlier one's. Remove-OurBlockRulesFor also drops every "RC Sec" rule whose program
+            // Rule names carry the exe's full path, so two targets with the same file name in
+            // different folders keep their own rules. Remove-OurBlockRulesFor also drops every "RC Sec" rule whose program
             // is this exe, allow rules included. With createAllow other than true, a rerun
             // therefore leaves the exe with no rules of ours at all. Deleting by display name
             // before New-NetFirewallRule keeps reruns from stacking duplicates. The admin check
@@ -349,9 +349,8 @@ if ($targets.Count -eq 0) { throw '대상 EXE를 찾지 못했습니다.' }
 $prefix = 'RC Sec'
 
 function Remove-OurBlockRulesFor([string]$exe) {
-  $fn = [System.IO.Path]::GetFileName($exe)
-  $nameIn  = ""$prefix Block Inbound - $fn""
-  $nameOut = ""$prefix Block Outbound - $fn""
+  $nameIn  = ""$prefix Block Inbound - $exe""
+  $nameOut = ""$prefix Block Outbound - $exe""
   Get-NetFirewallRule -DisplayName $nameIn  -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
   Get-NetFirewallRule -DisplayName $nameOut -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
 
@@ -368,9 +367,8 @@ function Remove-OurBlockRulesFor([string]$exe) {
 }
 
 function Ensure-AllowRules([string]$exe) {
-  $fn = [System.IO.Path]::GetFileName($exe)
-  $nameIn  = ""$prefix Allow Inbound - $fn""
-  $nameOut = ""$prefix Allow Outbound - $fn""
+  $nameIn  = ""$prefix Allow Inbound - $exe""
+  $nameOut = ""$prefix Allow Outbound - $exe""
   Get-NetFirewallRule -DisplayName $nameIn  -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
   Get-NetFirewallRule -DisplayName $nameOut -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
   New-NetFirewallRule -DisplayName $nameIn  -Direction Inbound  -Action Allow -Program $exe -Profile Any -Enabled True -EdgeTraversalPolicy Block | Out-Null

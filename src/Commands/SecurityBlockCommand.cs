@@ -128,12 +128,13 @@ function Get-VendorRootsAggressive([string]$exe) {
   if (-not (Test-Path $exe -PathType Leaf)) { return @() }
   $dir = Split-Path -Parent $exe
   try { [void]$roots.Add((Split-Path -Parent $exe)) } catch {}
-  try { [void]$roots.Add((Split-Path -Parent (Split-Path -Parent $exe))) } catch {}
 
   $pf   = [Environment]::GetFolderPath('ProgramFiles')
   $pf86 = [Environment]::GetFolderPath('ProgramFilesX86')
   $pd   = [Environment]::GetFolderPath('CommonApplicationData')
   $bases = @($pf,$pf86,$pd) | Where-Object { $_ -and (Test-Path $_ -PathType Container) }
+  # 상위 폴더(벤더 폴더)는 드라이브 루트, ProgramFiles/ProgramData, 사용자 폴더 자체면 제외(그 아래 전부가 대상이 됨)
+  try { $gp = Split-Path -Parent $dir; if ((Split-Path -Parent $gp) -and $bases -notcontains $gp -and (Split-Path -Parent $gp) -ne (Split-Path -Parent $env:PUBLIC)) { [void]$roots.Add($gp) } } catch {}
 
   foreach ($b in $bases) {
     $b2 = $b.TrimEnd('\')
@@ -324,16 +325,16 @@ if ($targets.Count -eq 0) { throw '대상 EXE를 찾지 못했습니다.' }
 ");
         sb.Append(Phase("apply"));
         // The admin check runs only here, after the expand phase, and exits with code 5 before any
-        // rule is touched. For each target, the old rules with the same display name or the same
-        // program path are removed first, so a rerun does not duplicate rules.
+        // rule is touched. Rule names carry the exe's full path. For each target, the old rules
+        // with the same display name or the same program path are removed first, so a rerun does
+        // not duplicate rules.
         sb.AppendLine(@"
 $prefix = 'RC Sec'
 
 function Remove-OurRulesFor([string]$exe) {
-  $fn = [System.IO.Path]::GetFileName($exe)
   foreach($type in @('Block','Allow')){
     foreach($dir in @('Inbound','Outbound')){
-      $name = ""$prefix $type $dir - $fn""
+      $name = ""$prefix $type $dir - $exe""
       Get-NetFirewallRule -DisplayName $name -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
     }
   }
@@ -349,9 +350,8 @@ function Remove-OurRulesFor([string]$exe) {
 }
 
 function Ensure-BlockRules([string]$exe) {
-  $fn = [System.IO.Path]::GetFileName($exe)
-  $nameIn  = ""$prefix Block Inbound - $fn""
-  $nameOut = ""$prefix Block Outbound - $fn""
+  $nameIn  = ""$prefix Block Inbound - $exe""
+  $nameOut = ""$prefix Block Outbound - $exe""
   Get-NetFirewallRule -DisplayName $nameIn  -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
   Get-NetFirewallRule -DisplayName $nameOut -ErrorAction SilentlyContinue | Remove-NetFirewallRule -ErrorAction SilentlyContinue
   New-NetFirewallRule -DisplayName $nameIn  -Direction Inbound  -Action Block -Program $exe -Profile Any -Enabled True -EdgeTraversalPolicy Block | Out-Null

@@ -188,21 +188,51 @@ public class ScriptMendsTests
     [Theory]
     [InlineData(typeof(SecurityAllowCommand))]
     [InlineData(typeof(SecurityBlockCommand))]
-    public async Task Security_scripts_take_no_empty_vendor_word(Type command)
+    public async Task Security_scripts_take_no_empty_vendor_word_nor_a_users_folder_as_root(Type command)
     {
         var dir = TempDir();
         var exe = Path.Combine(dir, "app", "a.exe");
+        var userExe = Path.Combine(dir, "Users", "me", "tool", "b.exe");
         var service = Path.Combine(TempDir(), "svc.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(userExe)!);
         File.WriteAllText(exe, "");
+        File.WriteAllText(userExe, "");
         File.WriteAllText(service, "");
         var script = ((ICommand)Activator.CreateInstance(command)!).BuildScript(new() { ["programs"] = "x" }, withPhaseMarkers: true);
         var events = await Runs.OfScript(
             "function Get-Item { [CmdletBinding()] param($LiteralPath) [pscustomobject]@{ VersionInfo = [pscustomobject]@{ CompanyName = '(주)테스트' } } }\n"
             + $"function Get-CimInstance([string]$ClassName) {{ [pscustomobject]@{{ PathName = '\"{service}\" -k svc' }} }}\nfunction schtasks {{ }}\n"
+            + $"$env:PUBLIC = {Quote(Path.Combine(dir, "Users", "Public"))}\n"
             + Between(script, "function Get-VendorRootsAggressive", "$normInputs = @()")
-            + $"Get-VendorRootsAggressive {Quote(exe)} | ForEach-Object {{ 'root ' + $_ }}");
-        Assert.Equal(new[] { "root " + dir, "root " + Path.Combine(dir, "app") }, events.Texts("log"));
+            + $"Get-VendorRootsAggressive {Quote(exe)} | ForEach-Object {{ 'root ' + $_ }}\n"
+            + $"Get-VendorRootsAggressive {Quote(userExe)} | ForEach-Object {{ 'user root ' + $_ }}");
+        Assert.Equal(new[] { "root " + dir, "root " + Path.Combine(dir, "app"), "user root " + Path.GetDirectoryName(userExe) }, events.Texts("log"));
+    }
+
+    [Theory]
+    [InlineData(typeof(SecurityAllowCommand))]
+    [InlineData(typeof(SecurityBlockCommand))]
+    public async Task Security_scripts_keep_the_rules_of_each_exe_of_one_name(Type command)
+    {
+        var exes = new[] { "a", "b" }.Select(d => Path.Combine(TempDir(), d, "app.exe")).ToArray();
+        foreach (var exe in exes) { Directory.CreateDirectory(Path.GetDirectoryName(exe)!); File.WriteAllText(exe, ""); }
+        var script = ((ICommand)Activator.CreateInstance(command)!).BuildScript(new() { ["programs"] = "x" }, withPhaseMarkers: true);
+        var events = await Runs.OfScript($$"""
+            $global:rules = [System.Collections.Generic.List[object]]::new()
+            function Get-NetFirewallRule { [CmdletBinding()] param($DisplayName) $global:rules | Where-Object { -not $DisplayName -or $_.DisplayName -eq $DisplayName } }
+            function Remove-NetFirewallRule {
+              [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, $DisplayName)
+              process { @($global:rules | Where-Object { $_ -eq $InputObject -or ($DisplayName -and $_.DisplayName -eq $DisplayName) }) | ForEach-Object { [void]$global:rules.Remove($_) } }
+            }
+            function New-NetFirewallRule { [CmdletBinding()] param($DisplayName, $Direction, $Action, $Program, $Profile, $Enabled, $EdgeTraversalPolicy) $global:rules.Add([pscustomobject]@{ DisplayName = $DisplayName; Program = $Program }) }
+            function Get-NetFirewallApplicationFilter { [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject) process { $InputObject } }
+            $targets = @({{Quote(exes[0])}}, {{Quote(exes[1])}}); $doAllow = $true
+
+            """ + Between(script, "$prefix = 'RC Sec'", "if (-not ([Security.Principal")
+            + script[script.IndexOf("foreach ($exe in $targets)")..]
+            + "\n$global:rules | ForEach-Object { 'rule ' + $_.Program }");
+        Assert.Equal(new[] { exes[0], exes[0], exes[1], exes[1] }, events.Texts("log").Where(t => t.StartsWith("rule ")).Select(t => t[5..]));
     }
 
     private static string AppUninstallFunctions()
