@@ -157,7 +157,8 @@ namespace Vallaza.Agent.Service
                 catch { }
 
                 const string svcName = ServiceNameExact;
-                await StopServiceIfRunningAsync(svcName, TimeSpan.FromSeconds(20));
+                // Off the UI thread, so the window does not freeze during the waits.
+                await Task.Run(() => StopServiceIfRunningAsync(svcName, TimeSpan.FromSeconds(20)));
             }
             finally
             {
@@ -448,12 +449,10 @@ namespace Vallaza.Agent.Service
                         catch { return false; }
                     }).ToArray();
 
-                    // Returns as soon as any probe finishes, even a failed one, so one slow path
-                    // does not hold up the round.
-                    await Task.WhenAny(tasks);
+                    // Waits for all three probes, so a path that fails fast does not hide one that
+                    // answers a little later; the 250 ms timeout bounds the round.
+                    await Task.WhenAll(tasks);
 
-                    // Only probes that have already finished with success count. Probes still
-                    // pending are not awaited; the next round sends fresh ones to all three paths.
                     if (tasks.Any(t => t.Status == TaskStatus.RanToCompletion && t.Result))
                     {
                         // Set before navigating so that a failed dashboard load is told apart from
@@ -496,18 +495,19 @@ namespace Vallaza.Agent.Service
                 try { var _ = sc.Status; }
                 catch { return; }
 
-                // A start is tried only from Stopped or Paused. Start-pending and running services
-                // are left alone.
+                // A stopped service is started and a paused one continued. Start-pending and
+                // running services are left alone.
                 if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.Paused)
                 {
-                    // If a direct start is refused, an elevated sc.exe start is tried, waiting at
-                    // most 8 s.
-                    try { sc.Start(); }
+                    // If the direct call is refused, an elevated sc.exe start or continue is tried,
+                    // waiting at most 8 s.
+                    var verb = sc.Status == ServiceControllerStatus.Paused ? "continue" : "start";
+                    try { if (verb == "continue") sc.Continue(); else sc.Start(); }
                     catch
                     {
                         try
                         {
-                            var psi = new ProcessStartInfo("sc.exe", "start \"Vallaza.Agent.Service\"")
+                            var psi = new ProcessStartInfo("sc.exe", verb + " \"Vallaza.Agent.Service\"")
                             {
                                 UseShellExecute = true,
                                 Verb = "runas",

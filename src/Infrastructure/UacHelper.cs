@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Security.Principal;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.WinForms;
@@ -39,8 +40,11 @@ namespace Vallaza.Agent.Service.Infrastructure
         }
 
         /// <summary>
-        /// Only spaces trigger quoting. For example, a b becomes "a b".
+        /// Quotes the way Windows splits a command line: an empty argument or one with a space, tab
+        /// or quote is quoted, for example a b becomes "a b". Inner quotes get a backslash, and
+        /// backslashes before a quote or at the end are doubled.
         /// </summary>
-        private static string Quote(string s) => s.Contains(' ') ? $"\"{s}\"" : s;
+        private static string Quote(string s) => s.Length > 0 && s.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? s
+            : "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
     }
 }
