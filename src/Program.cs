@@ -158,7 +158,7 @@ public sealed class ProgressEstimator
             for (int k = _index + 1; k <= i; k++) _accum += _steps[k].Weight;
             _index = i;
             // 단계 경계에서 100에 도달하지 않도록 상한 완만 제한(최종 100은 Done에서)
-            _accum = Math.Min(_accum, 0.999);
+            _accum = Math.Min(_accum, 0.99);
         }
         return (int)Math.Round(_accum * 100);
     }

@@ -18,7 +18,7 @@ internal static class RegistryTools
             {
                 "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
                 "HKCU" or "HKEY_CURRENT_USER"  => Registry.CurrentUser,
-                _                              => Registry.LocalMachine,
+                _                              => throw new ArgumentException("unknown hive: " + hive),
             };
 
             var key = root.OpenSubKey(sub, writable);

@@ -72,7 +72,7 @@ $ErrorActionPreference = 'Continue'
 $ProgressPreference    = 'SilentlyContinue'
 $InformationPreference = 'Continue'
 $VerbosePreference     = 'Continue'
-[Console]::OutputEncoding = [System.Text.Encoding]::UTF8
+try {{ [Console]::OutputEncoding = [System.Text.Encoding]::UTF8 }} catch {{ }}
 
 function _Phase([string]$name) {{
     {(withPhaseMarkers ? "Write-Output \"__PHASE:$name\"" : "")}

@@ -74,7 +74,7 @@ public sealed class DiscordReinstallCommand : ICommand
         // === PowerShell 본문(.NET/Write-Output 진행률 + curl 폴백 + 시작항목/경로 정리) ===
         var ps = $@"
 # ===== UTF-8 =====
-[Console]::OutputEncoding=[System.Text.Encoding]::UTF8
+try {{ [Console]::OutputEncoding=[System.Text.Encoding]::UTF8 }} catch {{ }}
 $ErrorActionPreference = 'Continue'
 
 function LogInfo($m) {{ Write-Output $m }}

@@ -116,7 +116,7 @@ $InformationPreference = 'Continue'
 $VerbosePreference = 'Continue'
 
 # UTF-8 콘솔 강제(파워셸 출력)
-[Console]::OutputEncoding = [System.Text.Encoding]::UTF8
+try {{ [Console]::OutputEncoding = [System.Text.Encoding]::UTF8 }} catch {{ }}
 
 function _Phase([string]$name) {{
     {(withPhaseMarkers ? "Write-Output \"__PHASE:$name\"" : "")}

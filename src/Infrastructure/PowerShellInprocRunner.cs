@@ -7,7 +7,7 @@ namespace Vallaza.Agent.Service.Infrastructure;
 public sealed class PowerShellInprocRunner
 {
     /// <summary>
-    /// Returns only 0 or 1. Handlers are async lambdas the pipeline never awaits, so messages can
+    /// Returns only 0 or 1: 1 for a recorded error, a stop or a non-zero exit. Handlers are async lambdas the pipeline never awaits, so messages can
     /// arrive interleaved.
     /// </summary>
     public async Task<int> RunAsync(
@@ -21,7 +21,8 @@ public sealed class PowerShellInprocRunner
         Func<string, Task>? onWarning = null)
     {
         // A fresh runspace per call keeps variables such as ArgsDict from one run out of the next.
-        using var rs = RunspaceFactory.CreateRunspace();
+        var host = new ExitCodeHost();
+        using var rs = RunspaceFactory.CreateRunspace(host);
         rs.Open();
 
         using var ps = PowerShell.Create();
@@ -31,8 +32,8 @@ public sealed class PowerShellInprocRunner
         // $PSStyle.OutputRendering='PlainText'는 PS7.2+에만 있으니 try/catch로 가드합니다.
         var bootstrap =
         @"
-[Console]::InputEncoding  = [System.Text.UTF8Encoding]::new($false)
-[Console]::OutputEncoding = [System.Text.UTF8Encoding]::new($false)
+try { [Console]::InputEncoding  = [System.Text.UTF8Encoding]::new($false) } catch {}
+try { [Console]::OutputEncoding = [System.Text.UTF8Encoding]::new($false) } catch {}
 $OutputEncoding = [System.Text.UTF8Encoding]::new($false)
 if (Get-Variable -Name PSStyle -ErrorAction SilentlyContinue) { try { $PSStyle.OutputRendering='PlainText' } catch {} }
 $ProgressPreference    = 'Continue'
@@ -159,7 +160,7 @@ $WarningPreference     = 'Continue'
             try { if (ar != null) ps.EndInvoke(ar); } catch {}
         }
 
-        // 종료코드: 에러가 있었으면 1, 아니면 0
-        return ps.HadErrors ? 1 : 0;
+        // 종료코드: 에러, 중지, 0이 아닌 exit면 1, 아니면 0
+        return ps.HadErrors || host.ExitCode is not (null or 0) || ps.InvocationStateInfo.State == PSInvocationState.Stopped ? 1 : 0;
     }
 }

@@ -1,4 +1,7 @@
+using System.Globalization;
 using System.Management.Automation;
+using System.Management.Automation.Host;
+using System.Management.Automation.Runspaces;
 using System.Text;
 
 
@@ -6,7 +9,8 @@ namespace Vallaza.Agent.Service.Infrastructure
 {
     /// <summary>
     /// Runs one script in its own PowerShell instance and sends each stream to its callback.
-    /// Returns 1 if the run recorded any error, even a non-terminating one, otherwise 0. Exceptions
+    /// Returns 1 if the run recorded any error, even a non-terminating one, was stopped, or ended
+    /// with a non-zero exit, otherwise 0. Exceptions
     /// thrown by callbacks are swallowed, so a failing callback never stops the script.
     /// </summary>
     public sealed class PowerShellRunner
@@ -24,14 +28,19 @@ namespace Vallaza.Agent.Service.Infrastructure
             Func<object, Task>? onWarning,
             Func<object, Task>? onError)
         {
-            var ps = System.Management.Automation.PowerShell.Create();
+            var host = new ExitCodeHost();
+            using var rs = RunspaceFactory.CreateRunspace(host);
+            rs.Open();
+            var ps = System.Management.Automation.PowerShell.Create(rs);
 
             try
             {
                 // สลับ Console/Output encoding เป็น UTF-8 ก่อนรันสคริปต์จริง
+                // A process without a console, such as the Windows service, can't set the console
+                // encodings, so that failure is caught instead of counting as the run's error.
                 const string enc = @"
-[Console]::InputEncoding  = [System.Text.UTF8Encoding]::new($false)
-[Console]::OutputEncoding = [System.Text.UTF8Encoding]::new($false)
+try { [Console]::InputEncoding  = [System.Text.UTF8Encoding]::new($false) } catch {}
+try { [Console]::OutputEncoding = [System.Text.UTF8Encoding]::new($false) } catch {}
 $OutputEncoding = [System.Text.UTF8Encoding]::new($false)
 if (Get-Variable -Name PSStyle -ErrorAction SilentlyContinue) { try { $PSStyle.OutputRendering='PlainText' } catch {} }
 $ProgressPreference    = 'Continue'
@@ -170,12 +179,32 @@ $WarningPreference     = 'Continue'
                     try { if (ar is not null) ps.EndInvoke(ar); } catch { }
                 }
 
-                return ps.HadErrors ? 1 : 0;
+                return ps.HadErrors || host.ExitCode is not (null or 0) || ps.InvocationStateInfo.State == PSInvocationState.Stopped ? 1 : 0;
             }
             finally
             {
                 ps?.Dispose();
             }
         }
+    }
+
+    /// <summary>
+    /// The script's host. It keeps the code of the script's exit, which the engine hands to the
+    /// host, and otherwise has no user interface, like the engine's own default host.
+    /// </summary>
+    internal sealed class ExitCodeHost : PSHost
+    {
+        public int? ExitCode { get; private set; }
+        public override void SetShouldExit(int exitCode) => ExitCode = exitCode;
+        public override CultureInfo CurrentCulture { get; } = CultureInfo.CurrentCulture;
+        public override CultureInfo CurrentUICulture { get; } = CultureInfo.CurrentUICulture;
+        public override Guid InstanceId { get; } = Guid.NewGuid();
+        public override string Name => "Vallaza.Agent";
+        public override PSHostUserInterface? UI => null;
+        public override Version Version => new(1, 0);
+        public override void EnterNestedPrompt() => throw new NotSupportedException();
+        public override void ExitNestedPrompt() => throw new NotSupportedException();
+        public override void NotifyBeginApplication() { }
+        public override void NotifyEndApplication() { }
     }
 }

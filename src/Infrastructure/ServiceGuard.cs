@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.ServiceProcess;
 
 namespace Vallaza.Agent.Service.Infrastructure
@@ -60,13 +61,13 @@ namespace Vallaza.Agent.Service.Infrastructure
         }
 
         /// <summary>
-        /// Quotes any argument that holds a space, tab or quote, escaping inner quotes. For
-        /// example, a "b" becomes "a \"b\"". Empty arguments stay empty and vanish from the joined
-        /// line.
+        /// Quotes any argument that is empty or holds a space, tab or quote, as Windows splits a
+        /// command line: inner quotes get a backslash, and backslashes before a quote or at the end
+        /// are doubled. For example, a "b" becomes "a \"b\"" and C:\a b\ becomes "C:\a b\\".
         /// </summary>
         private static string QuoteIfNeeded(string s)
-            => string.IsNullOrEmpty(s) ? s :
-               (s.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0 ? "\"" + s.Replace("\"", "\\\"") + "\"" : s);
+            => s.Length > 0 && s.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? s
+               : "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
 
         public static bool ServiceExists(string serviceName)
         {
@@ -84,8 +85,9 @@ namespace Vallaza.Agent.Service.Infrastructure
         }
 
         /// <summary>
-        /// Stops the service unless it is already stopped or stopping, then starts it. Returns true
-        /// only if it ends Running. A wait timeout or a missing service returns false.
+        /// Stops the service unless it is already stopped or stopping, waits until it has stopped,
+        /// then starts it. Returns true only if it ends Running. A wait timeout or a missing service
+        /// returns false.
         /// </summary>
         public static bool TryRestartService(string serviceName, int stopTimeoutSec = 30, int startTimeoutSec = 30)
         {
@@ -93,9 +95,9 @@ namespace Vallaza.Agent.Service.Infrastructure
             {
                 using var sc = new ServiceController(serviceName);
 
-                if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                if (sc.Status != ServiceControllerStatus.Stopped)
                 {
-                    try { sc.Stop(); } catch { }
+                    if (sc.Status != ServiceControllerStatus.StopPending) try { sc.Stop(); } catch { }
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(stopTimeoutSec));
                 }
 

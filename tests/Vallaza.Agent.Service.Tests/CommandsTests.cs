@@ -116,7 +116,7 @@ public class CommandsTests
     public async Task Driver_scan_runs_to_pnputil()
     {
         var events = await Runs.Of(Command("driver_scan"));
-        Assert.Equal(new[] { ("장치 스캔", 100) }, Phases(events));
+        Assert.Equal(new[] { ("장치 스캔", 99) }, Phases(events));
         Assert.Equal(1, events.Done().GetProperty("exitCode").GetInt32());
     }
 
@@ -165,7 +165,7 @@ public class CommandsTests
     public async Task Storage_trim_all_runs_to_listing_volumes()
     {
         var events = await Runs.Of(Command("storage_trim_all"));
-        Assert.Equal(new[] { ("고정 드라이브 ReTrim", 100) }, Phases(events));
+        Assert.Equal(new[] { ("고정 드라이브 ReTrim", 99) }, Phases(events));
         Assert.DoesNotContain(events.Texts("log"), t => t.StartsWith("ReTrim"));
     }
 
@@ -173,7 +173,7 @@ public class CommandsTests
     public async Task Store_cache_reset_runs_to_starting_wsreset()
     {
         var events = await Runs.Of(Command("store_cache_reset"));
-        Assert.Equal(new[] { ("실행", 100) }, Phases(events));
+        Assert.Equal(new[] { ("실행", 99) }, Phases(events));
         Assert.False(events.Done().GetProperty("ok").GetBoolean());
     }
 
@@ -181,7 +181,7 @@ public class CommandsTests
     public async Task Sysinfo_report_stops_before_saving_without_the_registry()
     {
         var events = await Runs.Of(Command("sysinfo_report"));
-        Assert.Equal(new[] { ("시스템 정보 수집", 100) }, Phases(events));
+        Assert.Equal(new[] { ("시스템 정보 수집", 99) }, Phases(events));
         Assert.DoesNotContain(events.Texts("log"), t => t.StartsWith("saved:"));
         Assert.Equal(1, events.Done().GetProperty("exitCode").GetInt32());
     }

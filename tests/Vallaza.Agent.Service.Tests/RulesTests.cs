@@ -72,8 +72,8 @@ public class RulesTests
         Assert.Equal(0, p.Step("unknown"));
         Assert.Equal(65, p.Step("dism restorehealth"));
         Assert.Equal(65, p.Step("SFC 1/2"));
-        Assert.Equal(100, p.Step("SFC 2/2"));
-        Assert.Equal(100, ProgressEstimator.For("not_listed").Step("Processing"));
+        Assert.Equal(99, p.Step("SFC 2/2"));
+        Assert.Equal(99, ProgressEstimator.For("not_listed").Step("Processing"));
     }
 
     [Fact]
@@ -122,12 +122,15 @@ public class RulesTests
     [Fact]
     public async Task Runner_ok_needs_exit_zero_and_no_err_line()
     {
-        Assert.True((await Runs.OfScript("Write-Output 'x'")).Done().GetProperty("ok").GetBoolean());
+        Assert.True((await Runs.OfScript("Write-Output 'x'; exit 0")).Done().GetProperty("ok").GetBoolean());
         var errLine = await Runs.OfScript("Write-Output '__ERR: 실패'");
         Assert.Equal(new[] { "실패" }, errLine.Texts("error"));
         Assert.Equal(0, errLine.Done().GetProperty("exitCode").GetInt32());
         Assert.False(errLine.Done().GetProperty("ok").GetBoolean());
         var thrown = await Runs.OfScript("throw 'boom'");
         Assert.Equal(1, thrown.Done().GetProperty("exitCode").GetInt32());
+        var exited = await Runs.OfScript("Write-Output 'a'; exit 5; Write-Output 'b'");
+        Assert.Equal(new[] { "a" }, exited.Texts("log"));
+        Assert.Equal(1, exited.Done().GetProperty("exitCode").GetInt32());
     }
 }
