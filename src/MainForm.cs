@@ -453,7 +453,7 @@ namespace Vallaza.Agent.Service
                     // answers a little later; the 250 ms timeout bounds the round.
                     await Task.WhenAll(tasks);
 
-                    if (tasks.Any(t => t.Status == TaskStatus.RanToCompletion && t.Result))
+                    if (tasks.Any(t => t.Result))
                     {
                         // Set before navigating so that a failed dashboard load is told apart from
                         // the loading page's own navigation.

@@ -65,7 +65,7 @@ namespace Vallaza.Agent.Service.Infrastructure
         /// command line: inner quotes get a backslash, and backslashes before a quote or at the end
         /// are doubled. For example, a "b" becomes "a \"b\"" and C:\a b\ becomes "C:\a b\\".
         /// </summary>
-        private static string QuoteIfNeeded(string s)
+        internal static string QuoteIfNeeded(string s)
             => s.Length > 0 && s.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? s
                : "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Security.Principal;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.WinForms;
@@ -29,7 +28,7 @@ namespace Vallaza.Agent.Service.Infrastructure
         public static void RelaunchAsAdministrator(bool keepArgs = true)
         {
             var exe = Application.ExecutablePath; // ของ WinForms
-            var args = keepArgs ? string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(Quote)) : "";
+            var args = keepArgs ? string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(ServiceGuard.QuoteIfNeeded)) : "";
             var psi = new ProcessStartInfo(exe, args)
             {
                 UseShellExecute = true, // ต้อง true เพื่อยกระดับ
@@ -38,13 +37,5 @@ namespace Vallaza.Agent.Service.Infrastructure
             };
             Process.Start(psi);
         }
-
-        /// <summary>
-        /// Quotes the way Windows splits a command line: an empty argument or one with a space, tab
-        /// or quote is quoted, for example a b becomes "a b". Inner quotes get a backslash, and
-        /// backslashes before a quote or at the end are doubled.
-        /// </summary>
-        private static string Quote(string s) => s.Length > 0 && s.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? s
-            : "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
     }
 }
