@@ -92,10 +92,10 @@ namespace Vallaza.Agent.Service.Commands
             // Both sides of a match fold whitespace runs and NBSP-like spaces to one space and are
             // lowercased. A pattern without * is wrapped as *pattern*, so "foo" matches "My Foo
             // App". Win32 entries flagged SystemComponent=1 are never listed. Win32 entries with the
-            // same display name collapse to one; store packages stay one per full name. A Win32 uninstall prefers QuietUninstallString.
-            // MSI commands become /x {GUID} /qn /norestart. An exe path gets /S unless a silent
-            // switch is already there. The result is the exit code, 0 when no command exists, or
-            // -1 when launch fails. Folder deletion is limited to folders below Program Files,
+            // same display name collapse to one; store packages stay one per full name. A Win32
+            // uninstall prefers QuietUninstallString. MSI commands become /x {GUID} /qn /norestart.
+            // An exe path gets /S unless a silent switch is already there. The result is the exit
+            // code, 0 when no command exists, or -1 when launch fails. Folder deletion is limited to folders below Program Files,
             // Program Files (x86) or ProgramData, never those folders themselves.
             sb.AppendLine(@"
 function _IsAdmin() {

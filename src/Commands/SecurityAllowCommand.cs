@@ -339,12 +339,12 @@ if ($targets.Count -eq 0) { throw '대상 EXE를 찾지 못했습니다.' }
             // ===== apply (RC Sec prefix + allow create ONLY) =====
             sb.Append(Phase("apply"));
             // Rule names carry the exe's full path, so two targets with the same file name in
-            // different folders keep their own rules. Remove-OurBlockRulesFor also drops every "RC Sec" rule whose program
-            // is this exe, allow rules included. With createAllow other than true, a rerun
-            // therefore leaves the exe with no rules of ours at all. Deleting by display name
-            // before New-NetFirewallRule keeps reruns from stacking duplicates. The admin check
-            // runs after target discovery but before any rule change; without rights the script
-            // prints __ERR:ADMIN_REQUIRED and exits with 5.
+            // different folders keep their own rules. Remove-OurBlockRulesFor also drops every
+            // "RC Sec" rule whose program is this exe, allow rules included. With createAllow other
+            // than true, a rerun therefore leaves the exe with no rules of ours at all. Deleting by
+            // display name before New-NetFirewallRule keeps reruns from stacking duplicates. The
+            // admin check runs after target discovery but before any rule change; without rights
+            // the script prints __ERR:ADMIN_REQUIRED and exits with 5.
             sb.AppendLine(@"
 $prefix = 'RC Sec'
 

@@ -7,8 +7,8 @@ namespace Vallaza.Agent.Service.Infrastructure;
 public sealed class PowerShellInprocRunner
 {
     /// <summary>
-    /// Returns only 0 or 1: 1 for a recorded error, a stop or a non-zero exit. Handlers are async lambdas the pipeline never awaits, so messages can
-    /// arrive interleaved.
+    /// Returns only 0 or 1: 1 for a recorded error, a stop or a non-zero exit. Handlers are async
+    /// lambdas the pipeline never awaits, so messages can arrive interleaved.
     /// </summary>
     public async Task<int> RunAsync(
         string scriptText,
