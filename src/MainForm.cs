@@ -108,8 +108,8 @@ namespace Vallaza.Agent.Service
             catch { }
             try
             {
-                var exts = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
-                if (exts != null) return new System.Drawing.Icon(exts, new System.Drawing.Size(16,16));
+                var exeIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+                if (exeIcon != null) return new System.Drawing.Icon(exeIcon, new System.Drawing.Size(16,16));
             }
             catch { }
             return System.Drawing.SystemIcons.Application;

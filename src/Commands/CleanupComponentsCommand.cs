@@ -31,28 +31,28 @@ namespace Vallaza.Agent.Service.Commands
         /// defaults for missing or blank values. Text bool.TryParse rejects, such as "1" or "yes",
         /// fails validation.
         /// </summary>
-        public bool SanitizeArgs(Dictionary<string, string> a, out string e)
+        public bool SanitizeArgs(Dictionary<string, string> args, out string error)
         {
             bool ParseBool(string key, bool def)
             {
-                if (!a.TryGetValue(key, out var s) || string.IsNullOrWhiteSpace(s))
-                { a[key] = def ? "true" : "false"; return true; }
-                if (bool.TryParse(s, out var b)) { a[key] = b ? "true" : "false"; return true; }
+                if (!args.TryGetValue(key, out var s) || string.IsNullOrWhiteSpace(s))
+                { args[key] = def ? "true" : "false"; return true; }
+                if (bool.TryParse(s, out var b)) { args[key] = b ? "true" : "false"; return true; }
                 return false;
             }
 
-            e = null;
-            if (!ParseBool("resetbase", false)) { e = "resetbase 값은 true/false 여야 합니다."; return false; }
-            if (!ParseBool("norestart", true)) { e = "norestart 값은 true/false 여야 합니다."; return false; }
+            error = null;
+            if (!ParseBool("resetbase", false)) { error = "resetbase 값은 true/false 여야 합니다."; return false; }
+            if (!ParseBool("norestart", true)) { error = "norestart 값은 true/false 여야 합니다."; return false; }
             return true;
         }
 
-        public string BuildScript(Dictionary<string, string> a, bool withPhaseMarkers)
+        public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers)
         {
             // Unparsable or missing values fall back to the same defaults as SanitizeArgs, so an
             // unsanitized dictionary behaves like a defaulted one.
-            bool reset = a.TryGetValue("resetbase", out var rv) && bool.TryParse(rv, out var r) && r;
-            bool norestart = !a.TryGetValue("norestart", out var nr) || !bool.TryParse(nr, out var nrv) || nrv;
+            bool reset = args.TryGetValue("resetbase", out var rv) && bool.TryParse(rv, out var r) && r;
+            bool norestart = !args.TryGetValue("norestart", out var nr) || !bool.TryParse(nr, out var nrv) || nrv;
 
             // Example: the defaults give "/online /cleanup-image /startcomponentcleanup
             // /NoRestart", and resetbase=true appends " /ResetBase".

@@ -14,9 +14,9 @@ namespace Vallaza.Agent.Service.Commands
 
         public IReadOnlyDictionary<string, string> AllowedArgs => _allowedArgs;
 
-        public bool SanitizeArgs(Dictionary<string, string> a, out string e) { e = null; return true; }
+        public bool SanitizeArgs(Dictionary<string, string> args, out string error) { error = null; return true; }
 
-        public string BuildScript(Dictionary<string, string> a, bool withPhaseMarkers)
+        public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers)
         {
             // Unlike the other commands, each marker ends with its own newline, so the following
             // AppendLine text needs no leading newline.

@@ -41,12 +41,12 @@ public sealed class CleanupTempCommand : ICommand
     public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers)
     {
         // safe: 안전 AppData 정리, 기본 모드: TEMP/WinTemp/Prefetch/ShaderCache/브라우저 GPUCache
-        string Phase(string ch)
+        string Phase(string name)
         {
             // Without phase markers no line is emitted at all. With them, the caller receives
             // lines of the form __PHASE: <label>.
             if (!withPhaseMarkers) return string.Empty;
-            return "Write-Output \"__PHASE: " + ch + "\"";
+            return "Write-Output \"__PHASE: " + name + "\"";
         }
 
         // Basic mode is the default. Only safe=true switches to the AppData whitelist path.
@@ -472,12 +472,12 @@ if ($UseJson){
             // needs dryRun given explicitly as false.
             bool dryRun = GetBool(args, "dryRun", true);                    // 안전 모드 미리보기
             bool kill = GetBool(args, "kill", true);                      // 안전 모드 엔진 종료
-            bool pd = GetBool(args, "programData", true);                  // ProgramData 로그 정리
+            bool programData = GetBool(args, "programData", true);         // ProgramData 로그 정리
 
             if (withPhaseMarkers) sb.AppendLine(Phase("안전 AppData 캐시(미리보기 기본)"));
             sb.AppendLine("$DryRun = " + (dryRun ? "$true" : "$false"));
             sb.AppendLine("$KillBrowserEngines = " + (kill ? "$true" : "$false"));
-            sb.AppendLine("$AlsoProgramDataLogs = " + (pd ? "$true" : "$false"));
+            sb.AppendLine("$AlsoProgramDataLogs = " + (programData ? "$true" : "$false"));
             // This is a C# interpolated verbatim string, so every PowerShell brace is doubled,
             // while $names pass through unchanged. Try-RemoveDir skips a folder whose own name is a
             // deny name; -contains compares case-insensitively. Each report entry is added before

@@ -10,9 +10,9 @@ public sealed class CleanupWindowsOldCommand : ICommand
         new ReadOnlyDictionary<string,string>(new Dictionary<string,string>());
     public IReadOnlyDictionary<string,string> AllowedArgs => _allowedArgs;
 
-    public bool SanitizeArgs(Dictionary<string,string> a, out string? e) { e = null; return true; }
+    public bool SanitizeArgs(Dictionary<string,string> args, out string? error) { error = null; return true; }
 
-    public string BuildScript(Dictionary<string, string> a, bool withPhaseMarkers = true)
+    public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers = true)
     {
         string Phase(string n) => withPhaseMarkers ? $"Write-Output \"__PHASE: {n}\"\n" : string.Empty;
         var sb = new StringBuilder();

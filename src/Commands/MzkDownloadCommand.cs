@@ -19,9 +19,9 @@ public sealed class MzkDownloadCommand : ICommand
     /// Arguments and the marker flag are ignored, so this script never emits phase markers.
     /// </summary>
     public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers = true)
-        => MzkDld();
+        => BuildMzkDownloadScript();
 
-    private static string MzkDld()
+    private static string BuildMzkDownloadScript()
     {
         // The Downloads path comes from the user's shell-folder setting with environment variables
         // expanded, falling back to the profile folder if reading it throws. -Include only filters

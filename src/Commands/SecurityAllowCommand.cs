@@ -40,11 +40,11 @@ namespace Vallaza.Agent.Service.Commands
 
         public string BuildScript(Dictionary<string, string> args, bool withPhaseMarkers)
         {
-            string Phase(string by)
+            string Phase(string name)
             {
                 // Without markers the script is identical apart from the "__PHASE:" output lines.
                 if (!withPhaseMarkers) return string.Empty;
-                return "Write-Output \"__PHASE: " + by + "\"\n";
+                return "Write-Output \"__PHASE: " + name + "\"\n";
             }
 
             var programsRaw = args.TryGetValue("programs", out var pr) ? (pr ?? "") : "";

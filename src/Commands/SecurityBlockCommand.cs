@@ -49,7 +49,7 @@ public sealed class SecurityBlockCommand : ICommand {
                        .ToArray();
         // Each path becomes a single-quoted PowerShell literal, so $ and backtick in a path are
         // not expanded.
-        var ps_items = string.Join(", ", items.Select(p => $"'{Esc(p)}'"));
+        var psItems = string.Join(", ", items.Select(p => $"'{Esc(p)}'"));
         // A missing expand means smart and a missing recurse means true. Both values are
         // lowercased before use.
         var expand   = (args.TryGetValue("expand", out var e) ? e : "smart").Trim().ToLowerInvariant();
@@ -60,7 +60,7 @@ public sealed class SecurityBlockCommand : ICommand {
         // With Stop, a non-terminating error from any cmdlet without its own -ErrorAction ends the
         // script.
         sb.AppendLine($"$ErrorActionPreference = 'Stop'");
-        sb.AppendLine($"$inputPrograms = @({ps_items})");
+        sb.AppendLine($"$inputPrograms = @({psItems})");
         sb.AppendLine($"$expandMode    = @('{Esc(expand)}')");
         // Only the text true turns recursion on. Any other value, such as yes or 1, leaves it off.
         sb.AppendLine($"$recurseFlag   = @('{Esc(recurse)}') -contains 'true'");
