@@ -59,7 +59,7 @@ public sealed class SecurityBlockCommand : ICommand {
         sb.Append(Phase("validate"));
         // With Stop, a non-terminating error from any cmdlet without its own -ErrorAction ends the
         // script.
-        sb.AppendLine($"$ErrorActionPreference = 'Stop'");
+        sb.AppendLine("$ErrorActionPreference = 'Stop'");
         sb.AppendLine($"$inputPrograms = @({psItems})");
         sb.AppendLine($"$expandMode    = @('{Esc(expand)}')");
         // Only the text true turns recursion on. Any other value, such as yes or 1, leaves it off.
@@ -70,7 +70,7 @@ public sealed class SecurityBlockCommand : ICommand {
         sb.AppendLine();
         sb.Append(Phase("utils"));
 
-        // 헬퍼 1+2+3 (기본 + 벤더 확장 + 레지스트리/서비스/스케줄러 증거) + 시스템 보호경로 필터
+        // 헬퍼 (기본 + 벤더 확장 + 레지스트리/서비스/스케줄러 증거) + 시스템 보호경로 필터
         sb.AppendLine(@"
 function Normalize-Path([string]$p) {
   if (-not $p) { return $null }
