@@ -156,9 +156,8 @@ namespace Vallaza.Agent.Service
                 }
                 catch { }
 
-                const string svcName = ServiceNameExact;
                 // Off the UI thread, so the window does not freeze during the waits.
-                await Task.Run(() => StopServiceIfRunningAsync(svcName, TimeSpan.FromSeconds(20)));
+                await Task.Run(() => StopServiceIfRunningAsync(ServiceNameExact, TimeSpan.FromSeconds(20)));
             }
             finally
             {
@@ -340,7 +339,7 @@ namespace Vallaza.Agent.Service
 
                 var msg = new Label
                 {
-                    Text = $"내장 브라우저(WebView2)를 초기화할 수 없습니다.",
+                    Text = "내장 브라우저(WebView2)를 초기화할 수 없습니다.",
                     AutoSize = true,
                     Font = new Font(Font, FontStyle.Bold)
                 };
@@ -507,7 +506,7 @@ namespace Vallaza.Agent.Service
                     {
                         try
                         {
-                            var psi = new ProcessStartInfo("sc.exe", verb + " \"Vallaza.Agent.Service\"")
+                            var psi = new ProcessStartInfo("sc.exe", $"{verb} \"{ServiceNameExact}\"")
                             {
                                 UseShellExecute = true,
                                 Verb = "runas",

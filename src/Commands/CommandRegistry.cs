@@ -11,7 +11,7 @@ public sealed class CommandRegistry
         // Names match case-insensitively after trimming. Null commands and blank names are
         // skipped, so TryGet with null (mapped to "") finds nothing. The query itself is not
         // trimmed.
-        var tmp = new Dictionary<string, ICommand>(StringComparer.OrdinalIgnoreCase);
+        _map = new Dictionary<string, ICommand>(StringComparer.OrdinalIgnoreCase);
         foreach (var c in commands ?? Enumerable.Empty<ICommand>())
         {
             if (c == null) continue;
@@ -19,15 +19,14 @@ public sealed class CommandRegistry
             if (string.IsNullOrWhiteSpace(key)) continue;
 
             // A duplicate name replaces the earlier entry, so the last registered command wins.
-            if (tmp.ContainsKey(key))
+            if (_map.ContainsKey(key))
             {
                 // 중복 명령어는 경고 로그 후 마지막 등록본 사용
                 Console.WriteLine($"[CommandRegistry] Duplicate command name '{key}' -> keeping {c.GetType().Name}");
-                tmp[key] = c;
+                _map[key] = c;
             }
-            else tmp.Add(key, c);
+            else _map.Add(key, c);
         }
-        _map = tmp;
     }
 
     public bool TryGet(string name, out ICommand handler)

@@ -51,7 +51,7 @@ namespace Vallaza.Agent.Service.Commands
             // CR is removed first so CRLF input splits like LF. Surrounding spaces and double
             // quotes are trimmed. A path containing ';' or a tab is split into two entries. For
             // example, "C:\A\a.exe;\r\n\"C:\B\"" gives C:\A\a.exe and C:\B.
-            var lines = (programsRaw.Replace("\r", "")).Split(new[] { ';', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+            var lines = programsRaw.Replace("\r", "").Split(new[] { ';', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(x => x.Trim(' ', '"')).Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
             // No entries yields "@()", which the script's empty-input check turns into a throw.
             var paramInputs = string.Join(", ", lines.Select(p => PsQuote(p)));

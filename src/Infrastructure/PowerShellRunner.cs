@@ -127,7 +127,7 @@ $WarningPreference     = 'Continue'
                     if (onProgress is null) return;
                     try
                     {
-                        var rec = ps.Streams.Progress[e.Index] as ProgressRecord;
+                        var rec = ps.Streams.Progress[e.Index];
                         if (rec is not null) await onProgress(rec);
                     }
                     catch { }
