@@ -95,8 +95,9 @@ namespace Vallaza.Agent.Service.Commands
             // same display name collapse to one; store packages stay one per full name. A Win32
             // uninstall prefers QuietUninstallString. MSI commands become /x {GUID} /qn /norestart.
             // An exe path gets /S unless a silent switch is already there. The result is the exit
-            // code, 0 when no command exists, or -1 when launch fails. Folder deletion is limited to folders below Program Files,
-            // Program Files (x86) or ProgramData, never those folders themselves.
+            // code, 0 when no command exists, or -1 when launch fails. Folder deletion is limited
+            // to folders below Program Files, Program Files (x86) or ProgramData, never those
+            // folders themselves.
             sb.AppendLine(@"
 function _IsAdmin() {
   try { return ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole] 'Administrator') }

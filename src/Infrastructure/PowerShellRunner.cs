@@ -10,8 +10,8 @@ namespace Vallaza.Agent.Service.Infrastructure
     /// <summary>
     /// Runs one script in its own PowerShell instance and sends each stream to its callback.
     /// Returns 1 if the run recorded any error, even a non-terminating one, was stopped, or ended
-    /// with a non-zero exit, otherwise 0. Exceptions
-    /// thrown by callbacks are swallowed, so a failing callback never stops the script.
+    /// with a non-zero exit, otherwise 0. Exceptions thrown by callbacks are swallowed, so a
+    /// failing callback never stops the script.
     /// </summary>
     public sealed class PowerShellRunner
     {
